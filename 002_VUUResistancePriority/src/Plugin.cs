@@ -64,7 +64,7 @@ namespace VUUResistancePriority
                 // harmony is still null if a Require call threw, so there is nothing to unpatch
                 // yet.
                 if (harmony != null)
-                    harmony.UnpatchSelf();
+                    harmony.UnpatchAll(harmony.Id);
                 Restore();
                 harmony = null;
                 Logger.LogError("Resistance priority not installed: " + exception);
@@ -139,7 +139,7 @@ namespace VUUResistancePriority
             // Null after a failed setup, which has already restored the hooks.
             if (harmony != null)
             {
-                harmony.UnpatchSelf();
+                harmony.UnpatchAll(harmony.Id);
                 Restore();
             }
         }

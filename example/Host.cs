@@ -1,0 +1,18 @@
+// The host's part, as the game does it: the loader runs over BepInEx/plugins (each plugin is created
+// and its Awake runs), then the first frame runs (Start).
+using System;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+namespace Example
+{
+    public static class Host
+    {
+        /// <summary>Loads the plugins found under gameRoot/BepInEx/plugins and runs one frame.</summary>
+        public static void Boot(string gameRoot)
+        {
+            Chainloader.Start(gameRoot);
+            Engine.RunFrame();
+        }
+    }
+}
