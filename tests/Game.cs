@@ -1,6 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using Example;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -10,7 +14,7 @@ namespace Tests
     /// <summary>
     /// Boots the plugins once per test run, exactly as the example does, with a fresh config folder;
     /// from then on the console (where the loader, the engine and the plugins log) is kept for the
-    /// tests to read.
+    /// tests to read. Helpers set settings for one test and drive the game as it drives itself.
     /// </summary>
     public sealed class Game
     {
@@ -23,10 +27,50 @@ namespace Tests
             string config = Path.Combine(root, "BepInEx", "config");
             if (Directory.Exists(config)) Directory.Delete(config, true);
             Console.SetOut(TextWriter.Synchronized(log));
-            Example.Host.Boot(root);
+            Host.Boot(root);
         }
 
         public static Game Boot() { return Instance.Value; }
         public string Log { get { return log.ToString(); } }
+        public static Player Player { get { return World.Player; } }
+        public static ConfigFile Config { get { return Chainloader.PluginInfos["local.valheim.ultimateupgrades"].Instance.Config; } }
+
+        /// <summary>Sets a plugin 001 setting until the returned scope ends.</summary>
+        public static IDisposable Set<T>(string section, string key, T value)
+        {
+            Assert.True(Config.TryGetEntry(section, key, out ConfigEntry<T> entry), section + "/" + key);
+            T old = entry.Value;
+            entry.Value = value;
+            return new Scope(() => entry.Value = old);
+        }
+
+        /// <summary>The game's database pass on joining a world: it takes over a database again.</summary>
+        public static void DatabasePass() { ObjectDB.instance.CopyOtherDB(ObjectDB.instance); }
+
+        public static ItemDrop.ItemData Shared(string prefab) { return World.Item(prefab).GetComponent<ItemDrop>().m_itemData; }
+
+        /// <summary>Adds a fresh item of the prefab to the player's inventory.</summary>
+        public static ItemDrop.ItemData Give(string prefab, int quality = 1, int stack = 1)
+        {
+            ItemDrop.ItemData item = Player.GetInventory().AddItem(World.Item(prefab), stack);
+            item.m_quality = quality;
+            return item;
+        }
+
+        /// <summary>Empties the player's hands, armour and inventory.</summary>
+        public static void ClearPlayer()
+        {
+            foreach (ItemDrop.ItemData item in Player.GetInventory().GetAllItems().ToList()) Player.UnequipItem(item);
+            Player.GetInventory().GetAllItems().Clear();
+        }
+
+        public static void Frames(int count = 1) { for (int i = 0; i < count; i++) Engine.RunFrame(); }
+
+        sealed class Scope : IDisposable
+        {
+            readonly Action end;
+            public Scope(Action end) { this.end = end; }
+            public void Dispose() { end(); }
+        }
     }
 }

@@ -1,6 +1,6 @@
 namespace ValheimUltimateUpgrades
 {
-    internal static class AntlerRecipe
+    internal static partial class AntlerRecipe
     {
         /// <summary>
         /// True only when both recipe and station exist; Unity's bool conversion also treats

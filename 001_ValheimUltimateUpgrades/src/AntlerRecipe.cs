@@ -4,8 +4,21 @@ using UnityEngine;
 
 namespace ValheimUltimateUpgrades
 {
-    internal static class AntlerRecipe
+    internal static partial class AntlerRecipe
     {
+        /// <summary>
+        /// Keeps the antler pickaxe's upgrades at the workbench where it is made: when its recipe
+        /// asks for the workbench, requirements that only an upgrader station takes are dropped, so
+        /// every quality level can be reached there.
+        /// </summary>
+        internal static void Apply(ObjectDB db)
+        {
+            if (!db || db.m_recipes == null) return;
+            foreach (Recipe recipe in db.m_recipes.Where(Workbench))
+                if (recipe.m_item && recipe.m_item.name == "PickaxeAntler" && RequestedWorkbench(Station(recipe)) && recipe.m_resources.Any(UpgraderResource))
+                    recipe.m_resources = recipe.m_resources.Where(x => !UpgraderResource(x)).ToArray();
+        }
+
         /// <summary>
         /// Extra pierce growth for "PickaxeAntler", added only while its own per-level pierce is
         /// not positive. Example: quality 4 with multiplier 1.5 gives 3 × 3 × 1.5 = 13.5.

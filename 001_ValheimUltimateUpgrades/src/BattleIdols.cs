@@ -25,10 +25,10 @@ static class BattleIdols
     /// </summary>
     internal static readonly string[] Effects = { "pierce", "blunt", "slash", "block", "ELEVATION", "SANGUIMANCY" };
     /// <summary>
-    /// These run parallel to Effects 0-3. They serve both as tooltip labels and as DamageRow search
-    /// keys.
+    /// These run parallel to Effects. They serve both as tooltip labels and, for 0-2, as DamageRow
+    /// search keys.
     /// </summary>
-    internal static readonly string[] Tokens = {"$inventory_pierce","$inventory_blunt","$inventory_slash","$inventory_blockarmor"};
+    internal static readonly string[] Tokens = {"$inventory_pierce","$inventory_blunt","$inventory_slash","$inventory_blockarmor","$skill_elementalmagic","$skill_bloodmagic"};
     internal static bool Ready;
     static bool committing;
     static readonly FieldInfo Left = typeof(Humanoid).GetField("m_leftItem", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);

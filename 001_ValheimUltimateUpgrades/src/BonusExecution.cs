@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 
@@ -154,6 +155,37 @@ namespace ValheimUltimateUpgrades
         [HarmonyPatch(typeof(InventoryGui), "DoCrafting")]
         static class Craft
         {
+            /// <summary>
+            /// Opens the State of this craft: the recipe, the item being upgraded (none for a new
+            /// item) with its ledger and quality, and the crafter's bag.
+            /// </summary>
+            static void Prefix(InventoryGui __instance, Player __0)
+            {
+                active = null;
+                if (!StationLimits.Active || !__0) return;
+                var old = AccessTools.Field(typeof(InventoryGui), "m_craftUpgradeItem").GetValue(__instance) as ItemDrop.ItemData;
+                try { active = new State { Old = old, Recipe = AccessTools.Field(typeof(InventoryGui), "m_craftRecipe").GetValue(__instance) as Recipe, Bag = __0.GetInventory(), Before = old == null ? new SalvageLedger() : SalvageSystem.Investment(old), Quality = old == null ? 0 : old.m_quality }; }
+                catch (Exception error) { Debug.LogWarning("[VUU] Crafting investment not tracked: " + error.Message); }
+            }
+            /// <summary>
+            /// Adds what the craft took from each observed inventory, other than the item's own
+            /// kind, to the ledger of the unstackable item it made or raised one quality.
+            /// </summary>
+            static void Postfix()
+            {
+                State state = active;
+                if (state == null || !state.Recipe || !state.Recipe.m_item) return;
+                ItemDrop.ItemData made = state.Old != null && state.Bag.ContainsItem(state.Old) ? (state.Old.m_quality > state.Quality ? state.Old : null)
+                    : state.Bag.GetAllItems().LastOrDefault(x => x.m_shared.m_name == state.Recipe.m_item.m_itemData.m_shared.m_name && x.m_quality == state.Quality + 1);
+                if (made == null || made.m_shared.m_maxStackSize != 1) return;
+                var spent = new SalvageLedger();
+                foreach (var counted in state.Inventories)
+                {
+                    var after = SalvageTracking.Counts(counted.Key);
+                    foreach (var before in counted.Value) { after.TryGetValue(before.Key, out long now); if (before.Value > now && before.Key != SalvageSystem.Id(made)) spent.Add(before.Key, before.Value - now); }
+                }
+                if (spent.Paid.Count > 0) made.m_customData[SalvageLedger.Key] = SalvageLedger.Commit(state.Before, true, spent.Paid).Encode();
+            }
             /// <summary>
             /// Runs even when crafting throws: it clears the active State and passes the original
             /// exception on unchanged.

@@ -47,7 +47,7 @@ namespace ValheimUltimateUpgrades {
             [HarmonyPrefix] private static void Prefix(HitData __1) { if (__1 != null) native.Remove(__1); }
             [HarmonyTranspiler] private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> source) {
                 var code = new List<CodeInstruction>(source);
-                var multiplier = AccessTools.Method(typeof(HitData), "ApplyModifier", new[] { typeof(float) }), staggering = AccessTools.Method(typeof(Character), "IsStaggering");
+                MethodInfo multiplier = AccessTools.Method(typeof(HitData), "ApplyModifier", new[] { typeof(float) }), staggering = AccessTools.Method(typeof(Character), "IsStaggering");
                 var apply = AccessTools.Method(typeof(CriticalFeedback), "ApplyNative");
                 int target = -1;
                 // A site qualifies only when ApplyModifier is called directly after loading the
@@ -256,106 +256,5 @@ namespace ValheimUltimateUpgrades {
         private static MethodInfo currentStats, weaponProfile, fighting, onReload, statGet, statClamp;
         private static object instantStat, reloadTrigger;
         private static bool tooltipBound; private static bool tooltipFailed;
-    }
-    internal static class SpawnerFeedback {
-        internal sealed class State { internal ZNetView View; internal Vector3 Point; }
-        private sealed class Mark { }
-        private static readonly ConditionalWeakTable<ZNetView, Mark> Seen = new ConditionalWeakTable<ZNetView, Mark>();
-        /// <summary>
-        /// Searches children, including inactive ones, for spawner components whose nearest
-        /// ZNetView is this one, so a spawner under a nested networked object does not count.
-        /// </summary>
-        internal static bool HasSpawner(ZNetView view) {
-            foreach (var item in view.GetComponentsInChildren<Component>(true))
-                if (item is SpawnArea || item is CreatureSpawner || item is TriggerSpawner)
-                    if (item.GetComponentInParent<ZNetView>() == view) return true;
-            return false;
-        }
-        /// <summary>
-        /// Only the owning client of a valid view reports, and an already announced view yields
-        /// null. The label point is one unit above the object.
-        /// </summary>
-        internal static State Begin(Component target) {
-            if (!StationLimits.Active || !target) return null;
-            var view = target.GetComponent<ZNetView>();
-            if (!view || !view.IsValid() || !view.IsOwner() || !HasSpawner(view)) return null;
-            Mark mark; if (Seen.TryGetValue(view, out mark)) return null;
-            return new State { View = view, Point = target.transform.position + Vector3.up };
-        }
-        internal static void Complete(State state, bool destroyed) {
-            Mark mark;
-            // Seen is checked again here and then filled, so each view is announced once even if
-            // Destroy runs repeatedly.
-            if (state == null || !destroyed || !StationLimits.Active || Seen.TryGetValue(state.View, out mark)) return;
-            Seen.Add(state.View, new Mark());
-            if (DamageText.instance) DamageText.instance.ShowText(DamageText.TextType.Normal, state.Point,
-                "<color=#FF4040><size=120%><b>" + BattleElement.Local("Spawner Ravaged!", "Спавнер Разорён!", "Спавнер розорено!") + "</b></size></color>", false);
-        }
-        [HarmonyPatch(typeof(Destructible), "Destroy")] private static class Destruction {
-            /// <summary>
-            /// An object already destroyed before the call is skipped. The postfix then relies on
-            /// m_destroyed as read after Destroy ran.
-            /// </summary>
-            [HarmonyPrefix] private static void Prefix(Destructible __instance, bool ___m_destroyed, out State __state) { __state = ___m_destroyed ? null : Begin(__instance); }
-            [HarmonyPostfix] private static void Postfix(State __state, bool ___m_destroyed) { Complete(__state, ___m_destroyed); }
-        }
-        [HarmonyPatch(typeof(WearNTear), "Destroy")] private static class Building {
-            [HarmonyPrefix] private static void Prefix(WearNTear __instance, out State __state) { __state = Begin(__instance); }
-            /// <summary>
-            /// A building piece counts as destroyed when its health is at or below 0 after Destroy.
-            /// </summary>
-            [HarmonyPostfix] private static void Postfix(State __state, float ___m_health) { Complete(__state, ___m_health <= 0f); }
-        }
-    }
-    internal static class UpgradeGlow {
-        private sealed class Mark { }
-        private static readonly ConditionalWeakTable<ParticleIntensityScaler, Mark> Equipment = new ConditionalWeakTable<ParticleIntensityScaler, Mark>();
-        /// <summary>
-        /// Caps the value at 0.08, so 0.5 becomes 0.08 and negative values become 0; DimRange does
-        /// the same with 1.25.
-        /// </summary>
-        internal static float DimIntensity(float value) { return Mathf.Clamp(value, 0f, 0.08f); }
-        internal static float DimRange(float value) { return Mathf.Clamp(value, 0f, 1.25f); }
-        /// <summary>
-        /// Acts only on scalers present in Equipment. It switches their lights off entirely, and
-        /// each particle system loses its lights and motion modules and emits a few tiny,
-        /// short-lived, local particles.
-        /// </summary>
-        internal static void Apply(ParticleIntensityScaler scaler) {
-            Mark mark;
-            if (!StationLimits.Active || !scaler || !Equipment.TryGetValue(scaler, out mark)) return;
-            foreach (var light in scaler.GetComponentsInChildren<Light>(true)) {
-                light.intensity = 0f; light.range = 0f; light.bounceIntensity = 0f; light.shadows = LightShadows.None;
-            }
-            foreach (var system in scaler.GetComponentsInChildren<ParticleSystem>(true)) {
-                var lights = system.lights; lights.enabled = false; lights.intensityMultiplier = 0f; lights.rangeMultiplier = 0f;
-                var main = system.main; main.simulationSpace = ParticleSystemSimulationSpace.Local; main.startSpeed = 0f;
-                main.startLifetime = 0.3f; main.startSize3D = false; main.startSize = 0.045f;
-                main.gravityModifier = 0f; main.maxParticles = 32;
-                var velocity = system.velocityOverLifetime; velocity.enabled = false;
-                var force = system.forceOverLifetime; force.enabled = false;
-                var noise = system.noise; noise.enabled = false;
-                var external = system.externalForces; external.enabled = false;
-                var trails = system.trails; trails.enabled = false;
-                var sizeLife = system.sizeOverLifetime; sizeLife.enabled = false;
-                var sizeSpeed = system.sizeBySpeed; sizeSpeed.enabled = false;
-                var subs = system.subEmitters; subs.enabled = false;
-                var shape = system.shape;
-                // Only non-mesh shapes are resized; mesh-based shapes keep their settings.
-                if (shape.shapeType != ParticleSystemShapeType.Mesh && shape.shapeType != ParticleSystemShapeType.MeshRenderer && shape.shapeType != ParticleSystemShapeType.SkinnedMeshRenderer) {
-                    shape.radius = 0.03f; shape.scale = new Vector3(0.06f, 0.06f, 0.06f);
-                }
-            }
-        }
-        /// <summary>
-        /// Runs after the scaler's own quality update, and Refresh does the same after intensity
-        /// updates, so these settings are the last ones written by each call.
-        /// </summary>
-        [HarmonyPatch(typeof(ParticleIntensityScaler), "SetQuality")] private static class Quality {
-            [HarmonyPostfix] private static void Postfix(ParticleIntensityScaler __instance) { UpgradeGlow.Apply(__instance); }
-        }
-        [HarmonyPatch(typeof(ParticleIntensityScaler), "ApplyIntensity")] private static class Refresh {
-            [HarmonyPostfix] private static void Postfix(ParticleIntensityScaler __instance) { UpgradeGlow.Apply(__instance); }
-        }
     }
 }

@@ -196,6 +196,21 @@ namespace ValheimUltimateUpgrades
             return ReadSingle(d, root, out health, out maximum);
         }
 
+        /// <summary>
+        /// Names already reported, so each unreadable tree is logged once.
+        /// </summary>
+        static readonly System.Collections.Generic.HashSet<string> reported = new System.Collections.Generic.HashSet<string>();
+
+        /// <summary>
+        /// Logs, once per object name and token, a hovered tree whose health could not be read, so
+        /// a resource kind the readers miss shows up in the log instead of silently lacking its line.
+        /// </summary>
+        static void ReportTree(GameObject obj, string token)
+        {
+            string key = (obj ? obj.name : "") + " (" + token + ")";
+            if (reported.Add(key)) Debug.LogWarning("[VUU] Tree health unreadable: " + key);
+        }
+
         internal static string Format(float current, float maximum, bool vein)
         {
             // Deposits use the localized label from BattleElement.Local, and everything else uses

@@ -88,6 +88,21 @@ namespace ValheimUltimateUpgrades
             else body += SE_Stats.GetDamageModifiersTooltipString(ProtectionIdols.Added(item));
             return body;
         }
+        /// <summary>
+        /// Removes the family's blessing or curse from a carried item with a dispelling idol of the
+        /// same material (tier), consuming one, which frees that idol slot. Without such an idol or
+        /// a readable stamp nothing changes.
+        /// </summary>
+        internal static bool Dispel(Player player, ItemDrop.ItemData target, string family, out string message)
+        {
+            message = "";
+            if (!player || !ReadApplied(target, family, out int tier) || !player.GetInventory().ContainsItem(target)) return false;
+            ItemDrop.ItemData idol = player.GetInventory().GetAllItems().FirstOrDefault(x => ProtectionIdols.Prefab(x) == Id(tier) && x.m_stack > 0);
+            if (idol == null || !player.GetInventory().RemoveItem(idol, 1)) { message = L10n.Text("Not enough idols (Недостаточно идолов)"); return false; }
+            target.m_customData.Remove(family); target.m_customData.Remove(Key(family));
+            message = Name() + " — " + L10n.Text(ProtectionRules.Names[tier]);
+            return true;
+        }
         internal static void Words()
         {
             if (Localization.instance == null) return;

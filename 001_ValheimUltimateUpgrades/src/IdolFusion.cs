@@ -8,43 +8,46 @@ namespace ValheimUltimateUpgrades
 {
     internal static partial class IdolFusion
     {
-        private static bool committing;
         /// <summary>
-        /// This is one more than the failure percent divided by ten. For example, tier 0 (90%
-        /// success) needs 2, and tier 7 (20%) needs 9.
+        /// Idols of the tier and family carried, found ones or Blood of the Fallen ones.
         /// </summary>
-        internal static int Required(int tier) { return tier < 0 || tier >= 8 ? 0 : 1 + (100 - IdolChance.Percent(tier)) / 10; }
-        internal static bool Station(CraftingStation station) { return station && station.m_upgrader; }
-        internal static string BaseId(int tier, bool battle) { return battle ? BattleIdols.Idol(tier) : ProtectionRules.Idol(tier); }
-        internal static bool Available() { return ProtectionIdols.AtForge() && Station(Player.m_localPlayer.GetCurrentCraftingStation()) && !ProtectionIdols.Busy(); }
-        internal static int Total(Inventory inv, int tier) { return Count(inv, tier, false) + Count(inv, tier, true); }
-        internal static List<KeyValuePair<ItemDrop.ItemData, int>> Plan(Inventory inv, int tier)
+        internal static int Count(Inventory inv, int tier, bool battle, bool bloodUpgrade = false)
         {
-            var parts = new List<KeyValuePair<ItemDrop.ItemData, int>>();
-            var need = Required(tier);
-            foreach (var item in inv.GetAllItems())
-            {
-                // Need starts at zero for an invalid tier, so nothing is planned. The list may add
-                // up to less than Required when stock runs short.
-                if (need == 0) break;
-                var prefab = ProtectionIdols.Prefab(item);
-                // Found idols of the tier from either family count toward the fusion; crafted
-                // variants do not.
-                if (item.m_stack <= 0 || (prefab != BaseId(tier, false) && prefab != BaseId(tier, true))) continue;
-                var taken = Math.Min(need, item.m_stack);
-                parts.Add(new KeyValuePair<ItemDrop.ItemData, int>(item, taken));
-                need -= taken;
-            }
-            return parts;
+            return inv.GetAllItems().Where(x => ProtectionIdols.Prefab(x) == InputId(tier, battle, bloodUpgrade)).Sum(x => Math.Max(0, x.m_stack));
         }
-        internal static bool Combine(int tier, out string message) { return Combine(tier, () => UnityEngine.Random.value, out message); }
-        internal static int BattlePercent(int protection, int battle)
+
+        /// <summary>
+        /// Fuses Required idols of the tier, both families counted in inventory order, into one
+        /// Blood of the Fallen idol: of the same tier from found idols, of the next tier from blood
+        /// idols. roll() below BattlePercent/100 makes it a battle idol. Nothing is taken unless
+        /// either result is loaded and fits; if adding it still fails, the idols are put back.
+        /// Example: 2 battle + 1 protection tier-0 found idols, roll 0.5 → a battle blood idol (60%).
+        /// </summary>
+        internal static bool Combine(int tier, Func<float> roll, out string message, bool bloodUpgrade = false)
         {
-            if (battle <= 0) return 0;
-            if (protection <= 0) return 100;
-            // The result is clamped to 10 to 90. Equal counts give 50%, and each extra battle idol
-            // shifts it by 10. For example, 3 battle against 1 protection gives 70%.
-            return Math.Max(10, Math.Min(90, 50 + 10 * (battle - protection)));
+            message = "";
+            if (!Available()) { message = L10n.Text("Open the Forge of Potential (Откройте Кузницу возможностей)"); return false; }
+            Inventory inv = Player.m_localPlayer.GetInventory();
+            int required = Required(tier, bloodUpgrade);
+            if (required == 0) { message = L10n.Text("Invalid idol (Неизвестный идол)"); return false; }
+            if (Total(inv, tier, bloodUpgrade) < required) { message = L10n.Text(bloodUpgrade ? "Not enough idols (Недостаточно идолов)" : "Not enough matching found idols (Недостаточно одинаковых найденных идолов)"); return false; }
+            int result = bloodUpgrade ? tier + 1 : tier;
+            GameObject protection = ObjectDB.instance.GetItemPrefab(IdolChance.Id(BaseId(result, false), true));
+            GameObject battle = ObjectDB.instance.GetItemPrefab(IdolChance.Id(BaseId(result, true), true));
+            if (!protection || !battle) { message = L10n.Text("Crafted idol unavailable (Результат объединения ещё не загружен)"); return false; }
+            if (!inv.CanAddItem(protection, 1) || !inv.CanAddItem(battle, 1)) { message = L10n.Text("Make room for either result (Освободите место для любого результата)"); return false; }
+            var plan = Plan(inv, tier, bloodUpgrade);
+            int battles = plan.Where(x => ProtectionIdols.Prefab(x.Key) == InputId(tier, true, bloodUpgrade)).Sum(x => x.Value);
+            bool toBattle = roll() * 100f < BattlePercent(required - battles, battles);
+            foreach (var part in plan) inv.RemoveItem(part.Key, part.Value);
+            if (inv.AddItem(toBattle ? battle : protection, 1) == null)
+            {
+                foreach (var part in plan) { if (inv.ContainsItem(part.Key)) part.Key.m_stack += part.Value; else { part.Key.m_stack = part.Value; inv.AddItem(part.Key); } }
+                message = L10n.Text("Fusion cancelled; idols restored (Объединение отменено, идолы сохранены)");
+                return false;
+            }
+            message = L10n.Text((toBattle ? "Battle idol (Идол сражения)" : "Protection idol (Идол защиты)") + " — Blood of the Fallen (Кровь Падшего)") + ": " + L10n.Text(ProtectionRules.Names[result]);
+            return true;
         }
     }
 }

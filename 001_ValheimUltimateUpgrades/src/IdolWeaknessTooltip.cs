@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using HarmonyLib;
 
 namespace ValheimUltimateUpgrades
@@ -11,6 +12,17 @@ namespace ValheimUltimateUpgrades
                 /// call.
                 /// </summary>
                 [ThreadStatic] private static ItemDrop.ItemData current;
+
+                /// <summary>
+                /// Leaves out the modifiers of every type the item's protection stamp covers, since
+                /// the stamp decides those types while the item is worn. Other items pass through.
+                /// </summary>
+                internal static List<HitData.DamageModPair> Filter(ItemDrop.ItemData item, List<HitData.DamageModPair> list)
+                {
+                        if (item == null || list == null) return list;
+                        var covered = ProtectionIdols.Added(item).Select(x => x.m_type).ToList();
+                        return covered.Count == 0 ? list : list.Where(x => !covered.Contains(x.m_type)).ToList();
+                }
 
                 [HarmonyPatch(typeof(ItemDrop.ItemData), "GetStatusEffectTooltip",
                         new[] { typeof(int), typeof(float) })]

@@ -67,7 +67,7 @@ namespace ValheimUltimateUpgrades
                 // Any failure removes the patches this Harmony id already applied, so the add-on
                 // is never left partly redirected; compat stays true so the attempt is not
                 // repeated.
-                harmony.UnpatchSelf();
+                harmony.UnpatchAll(harmony.Id);
                 compat = true;
                 path = null;
                 Debug.LogWarning("[VUU] Delete compatibility unavailable: " + exception.Message);
@@ -218,6 +218,58 @@ namespace ValheimUltimateUpgrades
             // The caption's size follows the armour text, capped at 22.
             caption.fontSizeMax = Mathf.Min(22, armor.fontSize);
             caption.textWrappingMode = TextWrappingModes.NoWrap;
+        }
+        /// <summary>
+        /// Runs after every InventoryGui.Update. While the inventory shows, the button is built,
+        /// laid out and captioned. In the mode, a left click deletes the stack under the pointer,
+        /// a sweep with Left Ctrl and the left button held marks stacks that are deleted when the
+        /// button is released, and a right click leaves the mode. The frame that switched the mode
+        /// on is skipped, so the click on the button deletes nothing.
+        /// </summary>
+        private static void Update(InventoryGui gui)
+        {
+            Compatibility();
+            if (!InventoryGui.IsVisible()) { if (active) Cancel(); return; }
+            Build(gui);
+            if (!button) return;
+            LayoutButton(gui);
+            caption.text = active ? BattleElement.Local("Cancel", "Отмена", "Скасувати") : BattleElement.Local("Delete", "Удалить", "Видалити");
+            Player player = Player.m_localPlayer;
+            if (!active || !player || Time.frameCount == activatedFrame) return;
+            if (Input.GetMouseButtonDown(1)) { Cancel(); return; }
+            RectTransform panel = Grid.GetValue(gui) as RectTransform;
+            InventoryGrid grid = panel ? panel.GetComponentInChildren<InventoryGrid>() : null;
+            InventoryElement hovered = null;
+            if (grid) foreach (InventoryElement element in (List<InventoryElement>)Elements.GetValue(grid))
+                if (element.m_go && RectTransformUtility.RectangleContainsScreenPoint((RectTransform)element.m_go.transform, Input.mousePosition, null)) hovered = element;
+            ItemDrop.ItemData item = hovered == null ? null : grid.GetInventory().GetItemAt(hovered.m_pos.x, hovered.m_pos.y);
+            if (Input.GetKey(KeyCode.LeftControl) && Input.GetMouseButton(0))
+            {
+                batch = true;
+                if (item == null || marks.ContainsKey(hovered)) return;
+                GameObject mark = new GameObject("VUU_DeleteMark", typeof(RectTransform), typeof(Image));
+                mark.transform.SetParent(hovered.m_go.transform, false);
+                RectTransform rect = (RectTransform)mark.transform;
+                rect.anchorMin = Vector2.zero; rect.anchorMax = Vector2.one; rect.offsetMin = rect.offsetMax = Vector2.zero;
+                Image image = mark.GetComponent<Image>(); image.color = new Color(1f, .15f, .15f, .45f); image.raycastTarget = false;
+                marks.Add(hovered, image);
+            }
+            else if (batch && !Input.GetMouseButton(0))
+            {
+                foreach (InventoryElement marked in marks.Keys) Delete(player, grid.GetInventory().GetItemAt(marked.m_pos.x, marked.m_pos.y));
+                // Cancel drops the marks; the mode itself stays on for the next deletion.
+                Cancel(); active = true;
+            }
+            else if (!batch && Input.GetMouseButtonDown(0)) Delete(player, item);
+        }
+        /// <summary>
+        /// Leaves the mode and drops every mark; nothing is deleted.
+        /// </summary>
+        private static void Cancel()
+        {
+            active = batch = false;
+            foreach (Image mark in marks.Values) if (mark) UnityEngine.Object.Destroy(mark.gameObject);
+            marks.Clear();
         }
         [HarmonyPatch(typeof(InventoryGui), "Update")]
         private static class Tick { [HarmonyPostfix] private static void Postfix(InventoryGui __instance) => InventoryDeleteMode.Update(__instance); }

@@ -146,6 +146,27 @@ internal static partial class Megingjord
         return r;
     }
 
+    /// <summary>
+    /// The resistances the belt grants at the shown quality; nothing for another item.
+    /// </summary>
+    internal static List<HitData.DamageModPair> TooltipResists(ItemDrop.ItemData item, int quality) =>
+        IsBelt(item) ? Resists(quality) : new List<HitData.DamageModPair>();
+
+    /// <summary>
+    /// Raises the belt one level at an upgrader station, paying the trophy of the new level.
+    /// Fails, changing nothing, at level 8, elsewhere, or without that trophy. Example: a level 3
+    /// belt takes one TrophyBonemass and becomes level 4.
+    /// </summary>
+    internal static bool Upgrade(Player player, ItemDrop.ItemData item)
+    {
+        if (!Enabled || !IsBelt(item) || !Station(player) || !player.GetInventory().ContainsItem(item)) return false;
+        string trophy = Trophy(item.m_quality + 1);
+        ItemDrop.ItemData paid = trophy == null ? null : player.GetInventory().GetAllItems().FirstOrDefault(x => ProtectionIdols.Prefab(x) == trophy && x.m_stack > 0);
+        if (paid == null || !player.GetInventory().RemoveItem(paid, 1)) return false;
+        item.m_quality++;
+        return true;
+    }
+
     internal static string Description(int quality)
     {
         int q = Clamp(quality);

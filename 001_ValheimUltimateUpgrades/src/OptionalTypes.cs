@@ -36,7 +36,8 @@ namespace ValheimUltimateUpgrades
         {
             return name == "SeneaL-UI" ||
                 name == "BepInEx.ConfigDrawers" ||
-                name == "PathOfValheiman";
+                name == "PathOfValheiman" ||
+                name == "Warrior_Glory";
         }
 
         private static void Register(Assembly assembly)

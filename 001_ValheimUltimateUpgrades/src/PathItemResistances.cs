@@ -102,7 +102,7 @@ namespace ValheimUltimateUpgrades
             {
                 // Any failure removes every patch made under this Harmony ID, so the tooltip is
                 // never left half rewritten, and logs a warning.
-                harmony.UnpatchSelf();
+                harmony.UnpatchAll(harmony.Id);
                 Debug.LogWarning("[VUU] Item resistance display compatibility unavailable: " + error.Message);
             }
         }

@@ -141,6 +141,7 @@ public partial class ProtectionIdolUI : MonoBehaviour
       internal ItemDrop.ItemData Item;
       internal int Stack;
       internal int Quality;
+      internal bool Matches(ItemDrop.ItemData item) => ReferenceEquals(Item, item) && Stack == item.m_stack && Quality == item.m_quality;
     }
 
     /// <summary>
@@ -983,6 +984,189 @@ public partial class ProtectionIdolUI : MonoBehaviour
       // Content height covers the rows plus room for the button, with at least the 780-unit
       // viewport.
       details.GetComponent<RectTransform>().sizeDelta=new Vector2(576,Mathf.Max(780,y+90));
+    }
+    /// <summary>
+    /// Idols of tier n in stock for the current family and source.
+    /// </summary>
+    int Count(int n) { return IdolFusion.Count(Player.m_localPlayer.GetInventory(), n, battle, blood); }
+    /// <summary>
+    /// Rebuilds the idol window. Vanilla docks a 1070-wide page over the crafting panel: a sidebar
+    /// (mode, filters, fusion, close) beside the search, the item list and the details. Other
+    /// interfaces use the 940×900 panel: search, a row of the same buttons, list and details. The
+    /// dismantle and fusion pages have their own builders; Fit scales the result.
+    /// </summary>
+    void Render()
+    {
+      if (salvageMode) { RenderSalvage(); return; }
+      if (modal) { modal.SetActive(false); Destroy(modal); }
+      bool vanilla = currentInterface == ProtectionInterface.Vanilla;
+      Transform owner = vanilla ? (vanillaRoot ? vanillaRoot : canvas.transform) : (stationTabRoot ? stationTabRoot : canvas.transform);
+      modal = Box(owner, new Rect(0, 0, 940, 900), ink); modal.name = fusionHelp ? "VUU_IdolFusion" : "VUU_IdolWindow";
+      RectTransform modalRect = modal.GetComponent<RectTransform>(); modalRect.anchorMin = Vector2.zero; modalRect.anchorMax = Vector2.one;
+      bool attached = owner != canvas.transform;
+      modalRect.offsetMin = attached ? new Vector2(8, 8) : new Vector2(450, 60);
+      modalRect.offsetMax = attached ? new Vector2(-8, vanilla ? -VanillaContentTop() : -60) : new Vector2(-450, -60);
+      vanilla &= !fusionHelp;
+      panel = Box(modal.transform, new Rect(0, 0, vanilla ? 1070 : 940, 900), ink).transform;
+      RectTransform panelRect = panel.GetComponent<RectTransform>(); panelRect.anchorMin = panelRect.anchorMax = new Vector2(.5f, 1); panelRect.pivot = new Vector2(.5f, 1); panelRect.anchoredPosition = Vector2.zero;
+      listContent = details = null;
+      if (fusionHelp) { RenderFusion(); Fit(); return; }
+      if (vanilla) { Box(panel, new Rect(0, 0, 220, 900), ink).name = "VanillaSidebar"; Box(panel, new Rect(235, 0, 825, 900), ink).name = "VanillaMain"; }
+      // Vanilla stacks the controls in the sidebar; other interfaces line them up under the search.
+      Rect Control(int i) => vanilla ? new Rect(8, 8 + i * 64, 204, 56) : new Rect(i * 157, 50, 151, 40);
+      Button(panel, battle ? "Battle (Сражение) ⇄" : "Protection (Защита) ⇄", Control(0), () => SetBattle(!battle));
+      string[] filters = { "All (Все)", "Weapons (Оружие)", "Armor & shields\n(Броня и щиты)" };
+      for (int i = 0; i < filters.Length; i++) { int f = i; Button(panel, filters[i], Control(i + 1), () => { filter = f; RenderList(); }); }
+      Button(panel, "Fuse idols (Объединить идолы)", vanilla ? new Rect(8, 650, 204, 56) : Control(4), () => { fusionHelp = true; message = ""; Render(); }).interactable = IdolFusion.Available();
+      Button(panel, "Close (Закрыть)", vanilla ? new Rect(8, 835, 204, 56) : Control(5), Close).name = vanilla ? "VanillaClose" : "VUU_Close";
+      if (vanilla) { Text(panel, "Quality 4+\nOne idol total\n(Уровень 4+\nВсего один идол)", new Rect(8, 8 + 4 * 64, 204, 120), 18); CreateSearch(new Rect(235, 8, 825, 44), "Search item… (Поиск предмета…)"); }
+      else Search();
+      listContent = SalvageScroll(vanilla ? new Rect(235, 59, 825, 132) : new Rect(0, 100, 310, 790), vanilla ? "VanillaItemsViewport" : "VUU_IdolItems", vanilla ? 825 : 310);
+      details = SalvageScroll(vanilla ? new Rect(235, 206, 825, 680) : new Rect(330, 100, 610, 790), vanilla ? "VanillaDetailsViewport" : "VUU_IdolDetails", 610);
+      if (vanilla) StyleVanillaSidebar();
+      RenderList(); RenderDetails(); Fit();
+    }
+    /// <summary>
+    /// One list row: the item's icon and a button with the label that runs the action.
+    /// </summary>
+    void Row(ItemDrop.ItemData item, string label, float y, float width, UnityAction action)
+    {
+      Icon(listContent, item, new Rect(0, y, 56, 56));
+      Button(listContent, label, new Rect(60, y, width - 64, 56), action);
+    }
+    /// <summary>
+    /// Lists the eligible items that fit the filter and the search, with their quality; an item
+    /// under quality 4 shows that requirement. A click selects the item. In dismantle mode the
+    /// dismantle list is drawn instead.
+    /// </summary>
+    void RenderList()
+    {
+      if (salvageMode) { RenderSalvageList(); return; }
+      if (!listContent) return;
+      Clear(listContent);
+      List<ItemDrop.ItemData> all = Player.m_localPlayer.GetInventory().GetAllItems().Where(ProtectionIdols.Eligible).ToList();
+      List<ItemDrop.ItemData> shown = all.Where(x => VanillaCategory(x, filter) && ItemName(x).IndexOf(query, System.StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+      float width = listContent.GetComponent<RectTransform>().sizeDelta.x, y = 0;
+      if (shown.Count == 0) { Text(listContent, all.Count == 0 ? "No equipment (Нет снаряжения)" : "No matching equipment\n(Нет подходящего снаряжения)", new Rect(8, 8, width - 16, 60), 18); y = 76; }
+      foreach (ItemDrop.ItemData item in shown)
+      {
+        ItemDrop.ItemData row = item;
+        Row(item, ItemName(item) + "\n" + (item.m_quality < 4 ? "Requires quality 4 or higher\n(Требуется качество 4 или выше)" : "Quality (Качество) " + item.m_quality), y, width, () => { selected = row; confirm = false; message = ""; RenderDetails(); });
+        y += 62;
+      }
+      listContent.GetComponent<RectTransform>().sizeDelta = new Vector2(width, Mathf.Max(56, y));
+    }
+    /// <summary>
+    /// Shows the selected item and the idol choice: the tiers with their stock (those this station
+    /// cannot use are greyed out), the tier's station, one damage type per slot (the effect in
+    /// battle mode, each press picks the next), the idol source and the apply button. A bound item
+    /// shows why it is refused instead, with a dispel button when a dispelling idol of its material
+    /// is carried.
+    /// </summary>
+    void RenderDetails()
+    {
+      if (!details) return;
+      Clear(details);
+      float y = 0;
+      if (message.Length > 0) { Text(details, message, new Rect(0, y, 610, 44), 18).color = new Color(1, .6f, .25f); y += 50; }
+      Player player = Player.m_localPlayer; string key = battle ? BattleIdols.Key : ProtectionRules.Key;
+      if (selected == null || !player.GetInventory().ContainsItem(selected)) { selected = null; Text(details, "Select equipment on the left\n(Выберите снаряжение слева)", new Rect(0, y, 610, 60), 20); y += 60; }
+      else
+      {
+        Icon(details, selected, new Rect(0, y, 76, 76)); Text(details, ItemName(selected) + "\n" + "Quality (Качество): " + selected.m_quality, new Rect(90, y, 520, 76), 20); y += 90;
+        if (ProtectionIdols.Blocks(selected, key))
+        {
+          Text(details, ProtectionIdols.Bound(selected) ? "Permanent protection already applied\n(Постоянная защита уже наложена)" : "Cannot apply another idol (Нельзя наложить ещё один идол)", new Rect(0, y, 610, 60), 20); y += 66;
+          if (IdolCurse.ReadApplied(selected, key, out int bound) && player.GetInventory().GetAllItems().Any(x => ProtectionIdols.Prefab(x) == IdolCurse.Id(bound)))
+          { Button(details, IdolCurse.Name() + " — " + L10n.Text(ProtectionRules.Names[bound]), new Rect(0, y, 610, 50), () => { IdolCurse.Dispel(player, selected, key, out message); RenderList(); RenderDetails(); }); y += 56; }
+        }
+        else
+        {
+          Text(details, "Available (В наличии): ", new Rect(0, y, 610, 30), 18); y += 34;
+          for (int t = 0; t < 8; t++)
+          {
+            int n = t;
+            Button(details, ProtectionRules.Names[t] + " ×" + Count(t), new Rect(t % 4 * 153, y + t / 4 * 46, 149, 42), () => { tier = n; choices = battle ? new[] { 0 } : Enumerable.Range(0, ProtectionRules.Slots[n].Length).ToArray(); confirm = false; RenderDetails(); }).interactable = ProtectionIdols.CanUseIdol(player.GetCurrentCraftingStation(), t);
+          }
+          y += 96;
+          Text(details, "Requires (Требуется): " + ProtectionIdols.StationRequirement(tier) + " · " + ProtectionRules.Names[tier], new Rect(0, y, 610, 30), 18); y += 36;
+          Text(details, "Damage type (Тип урона)", new Rect(0, y, 610, 30), 18); y += 34;
+          for (int i = 0; i < choices.Length; i++)
+          {
+            int slot = i;
+            Button(details, battle ? Damage(choices[i]) + ": +" + BattleIdols.Amounts[tier] + (choices[i] < 4 ? "%" : "") : Degree(ProtectionRules.Slots[tier][i]) + " — " + Damage(choices[i]), new Rect(0, y, 610, 42), () => { choices[slot] = (choices[slot] + 1) % (battle ? BattleIdols.Effects.Length : ProtectionRules.Types.Length); confirm = false; RenderDetails(); });
+            y += 48;
+          }
+          SourceChoice(y); y += currentInterface == ProtectionInterface.Vanilla ? 152 : 94;
+          Button(details, confirm ? (blood ? "Confirm — 100% (Подтвердить)" : "Confirm permanent choice (Подтвердите постоянный выбор)") : battle ? "Apply battle idol (Наложить идол сражения)" : "Apply protection (Наложить защиту)", new Rect(0, y, 610, 52), Confirm).interactable = !ProtectionIdols.Busy(); y += 58;
+          Text(details, BattleElement.Slots(selected), new Rect(0, y, 610, 40), 16).color = muted; y += 46;
+        }
+      }
+      details.GetComponent<RectTransform>().sizeDelta = new Vector2(610, y + 20);
+      if (currentInterface == ProtectionInterface.Vanilla) FitVanillaDetails();
+    }
+    /// <summary>
+    /// The first press asks for confirmation. The second checks the choice and applies the idol
+    /// through IdolChance.Attempt, which consumes it and writes the stamp, or the curse on a failed
+    /// roll. A refusal changes nothing and says why.
+    /// </summary>
+    void Confirm()
+    {
+      if (!confirm) { confirm = true; message = ""; RenderDetails(); return; }
+      confirm = false;
+      Player player = Player.m_localPlayer; string key = battle ? BattleIdols.Key : ProtectionRules.Key;
+      ItemDrop.ItemData idol = player.GetInventory().GetAllItems().FirstOrDefault(x => ProtectionIdols.Prefab(x) == CurrentIdol(tier) && x.m_stack > 0);
+      if (ProtectionIdols.Busy()) message = "Please wait (Подождите)";
+      else if (selected == null || !player.GetInventory().ContainsItem(selected)) message = "Item or selection is no longer valid. (Предмет или выбор больше не подходит.)";
+      else if (selected.m_quality < 4) message = "Requires quality 4 (Нужен уровень 4)";
+      else if (ProtectionIdols.Blocks(selected, key)) message = "Cannot apply another idol (Нельзя наложить ещё один идол)";
+      else if (!ProtectionIdols.CanUseIdol(player.GetCurrentCraftingStation(), tier)) message = "Station is not ready (Станция не готова)";
+      else if (!battle && choices.Distinct().Count() != choices.Length) message = "Choose a different damage type for each row (Выберите разные типы урона)";
+      else if (!battle && !ProtectionIdols.Improves(selected, tier, choices)) message = "Choose another damage type: resistance is already equal or stronger. (Выберите другой тип урона: сопротивление уже такое же или сильнее.)";
+      else if (idol == null) message = battle ? "Battle idol missing (Нет идола сражения)" : "The selected protection idol is missing. (Выбранного идола защиты нет.)";
+      else
+      {
+        bool done = IdolChance.Attempt(player, selected, idol, key, battle ? BattleIdols.Encode(tier, choices[0]) : ProtectionRules.Encode(tier, choices), out string result);
+        message = done ? (battle ? "Idol applied (Идол наложен)" : "Protection applied (Защита наложена)") : result.Length > 0 ? result : "Could not consume idol (Не удалось использовать идол)";
+      }
+      RenderList(); RenderDetails();
+    }
+    /// <summary>
+    /// The fusion page: found or Blood of the Fallen idols, the tier with its stock, what fusing it
+    /// consumes and the battle odds of that mix, the confirm button, and the rules beside them.
+    /// </summary>
+    void RenderFusion()
+    {
+      Inventory inventory = Player.m_localPlayer.GetInventory();
+      Text(panel, "IDOL FUSION (ОБЪЕДИНЕНИЕ ИДОЛОВ)", new Rect(0, 0, 700, 40), 26);
+      Button(panel, "Back (Назад)", new Rect(760, 0, 180, 40), () => { fusionHelp = false; message = ""; Render(); });
+      Button(panel, bloodFusion ? "Blood of the Fallen — 100% (Кровь Падшего)" : L10n.Choose("Found idol", "Найденный идол"), new Rect(0, 50, 330, 44), () => { bloodFusion = !bloodFusion; message = ""; Render(); });
+      for (int t = 0; t < 8; t++) { int n = t; Button(panel, ProtectionRules.Names[t] + " ×" + IdolFusion.Total(inventory, t, bloodFusion), new Rect(0, 104 + t * 48, 330, 42), () => { tier = n; message = ""; Render(); }).interactable = IdolFusion.Required(t, bloodFusion) > 0; }
+      var plan = IdolFusion.Plan(inventory, tier, bloodFusion);
+      int battles = plan.Where(x => ProtectionIdols.Prefab(x.Key) == IdolFusion.InputId(tier, true, bloodFusion)).Sum(x => x.Value);
+      Text(panel, ProtectionRules.Names[tier] + "\n" + "Consumed (Будет потрачено): " + IdolFusion.Required(tier, bloodFusion) + "\n" + "Battle (Сражение)" + ": " + IdolFusion.BattlePercent(plan.Sum(x => x.Value) - battles, battles) + "%\n" + "Same type: 100%. Mixed: +10 points per extra idol, up to 90%.\n(Один тип: 100%. Смесь: +10 пунктов за перевес, до 90%.)", new Rect(0, 494, 330, 150), 18);
+      Button(panel, "Confirm fusion (Подтвердить)", new Rect(0, 650, 330, 50), () => { IdolFusion.Combine(tier, out message, bloodFusion); Render(); }).interactable = IdolFusion.Available();
+      if (message.Length > 0) Text(panel, message, new Rect(0, 710, 330, 80), 18).color = new Color(1, .6f, .25f);
+      RenderFusionHelp();
+    }
+    /// <summary>
+    /// Lists the items that can be dismantled here and match the search, and takes the inventory
+    /// snapshot that RefreshSalvageInventory compares against.
+    /// </summary>
+    void RenderSalvageList()
+    {
+      if (!listContent) return;
+      Clear(listContent);
+      List<ItemDrop.ItemData> items = Player.m_localPlayer.GetInventory().GetAllItems();
+      salvageItems.Clear(); foreach (ItemDrop.ItemData item in items) salvageItems.Add(new SalvageItemState { Item = item, Stack = item.m_stack, Quality = item.m_quality });
+      float y = 0;
+      foreach (ItemDrop.ItemData item in items.Where(x => SalvageSystem.AvailableHere(x) && ItemName(x).IndexOf(query, System.StringComparison.OrdinalIgnoreCase) >= 0).ToList())
+      {
+        ItemDrop.ItemData row = item;
+        Row(item, ItemName(item) + (item.m_stack > 1 ? " ×" + item.m_stack : "") + "\n" + "Quality (Качество) " + item.m_quality, y, 330, () => { selected = row; message = ""; RenderSalvageDetails(); });
+        y += 62;
+      }
+      listContent.GetComponent<RectTransform>().sizeDelta = new Vector2(330, Mathf.Max(780, y));
     }
     /// <summary>
     /// Clears the sprite so the button shows flat red. With white as the normal tint, the image

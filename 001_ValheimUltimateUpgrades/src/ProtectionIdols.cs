@@ -90,7 +90,7 @@ namespace ValheimUltimateUpgrades
         internal static void Initialize(ConfigFile config)
         {
             Enabled = config.Bind("Protection idols (Идолы защиты)", "Enabled (Включено)", true, "Enable permanent protection and battle idol effects, and recipes for all eight protection and eight battle idols. All players must use this mod for consistent effects. Restart after changes.\n(Включает постоянные эффекты идолов защиты и сражения, а также рецепты восьми идолов защиты и восьми идолов сражения. Для одинакового действия эффектов мод нужен всем игрокам. После изменения перезапустите игру.)");
-            Interface = config.Bind("Protection idols (Идолы защиты)", "Interface (Интерфейс)", ProtectionInterface.SeneaUi, "Choose the idol interface: 1 — Vanilla, 2 — SeneaL UI. Changes apply immediately and close the protection window. This setting does not enable or disable other UI mods.\n(Выберите интерфейс идолов: 1 — ванильная игра, 2 — SeneaL UI. Изменение действует сразу и закрывает окно защиты. Эта настройка не включает и не отключает другие моды интерфейса.)");
+            Interface = config.Bind("Protection idols (Идолы защиты)", "Interface (Интерфейс)", ProtectionInterface.SeneaLUI, "Choose the idol interface: 1 — Vanilla, 2 — SeneaL UI. Changes apply immediately and close the protection window. This setting does not enable or disable other UI mods.\n(Выберите интерфейс идолов: 1 — ванильная игра, 2 — SeneaL UI. Изменение действует сразу и закрывает окно защиты. Эта настройка не включает и не отключает другие моды интерфейса.)");
             L10n.Words(); L10n.PatchSettings(); EnsureUI();
         }
         /// <summary>
@@ -169,6 +169,89 @@ namespace ValheimUltimateUpgrades
                 if (Rank((HitData.DamageModifier)ProtectionRules.Slots[tier][index]) <= Rank(Existing(item, type))) { return false; }
             }
             return true;
+        }
+        /// <summary>
+        /// What the protection stamp adds: each chosen type at its slot's modifier, or the curse's
+        /// weaknesses on a cursed item. Empty while inactive, unbound or unreadable. Example:
+        /// "3|1|Fire,Frost" gives Fire and Frost at tier 1's two slot modifiers.
+        /// </summary>
+        internal static List<HitData.DamageModPair> Added(ItemDrop.ItemData item)
+        {
+            if (!Active || !Bound(item)) { return new List<HitData.DamageModPair>(); }
+            if (IdolCurse.Has(item, ProtectionRules.Key)) { return IdolCurse.Mods(item); }
+            if (!ProtectionRules.Decode(item.m_customData[ProtectionRules.Key], out int tier, out int[] choices, out int[] degrees)) { return new List<HitData.DamageModPair>(); }
+            return choices.Select((type, slot) => new HitData.DamageModPair { m_type = (HitData.DamageType)Enum.Parse(typeof(HitData.DamageType), ProtectionRules.Types[type]), m_modifier = (HitData.DamageModifier)degrees[slot] }).ToList();
+        }
+        /// <summary>
+        /// The item's own modifier for the type with its stamp applied, Normal when it gives none.
+        /// </summary>
+        internal static HitData.DamageModifier Existing(ItemDrop.ItemData item, HitData.DamageType type)
+        {
+            var mods = new HitData.DamageModifiers(); mods.Apply(item.m_shared.m_damageModifiers); mods.Apply(Added(item));
+            return mods.GetModifier(type);
+        }
+        /// <summary>
+        /// The item's own modifiers followed by what its stamp adds; the game reads these where it
+        /// reads the item's modifiers, when the item blocks and in its tooltip.
+        /// </summary>
+        internal static List<HitData.DamageModPair> BlockingModifiers(ItemDrop.ItemData item) => (item.m_shared.m_damageModifiers ?? new List<HitData.DamageModPair>()).Concat(Added(item)).ToList();
+
+        /// <summary>
+        /// Before an upgrade, notes the item's stamps, place and variant, because the upgraded item
+        /// the game makes starts without them. Null when nothing is being upgraded.
+        /// </summary>
+        internal static UpgradeState CaptureUpgrade(InventoryGui gui, Player player)
+        {
+            var item = AccessTools.Field(typeof(InventoryGui), "m_craftUpgradeItem").GetValue(gui) as ItemDrop.ItemData;
+            if (item == null || !player) { return null; }
+            var data = item.m_customData ?? new Dictionary<string, string>();
+            string key = data.ContainsKey(ProtectionRules.Key) ? ProtectionRules.Key : data.ContainsKey(BattleIdols.Key) ? BattleIdols.Key : null;
+            return new UpgradeState { Inventory = player.GetInventory(), Original = item, StampKey = key, Stamp = key == null ? null : data[key], GrowthStamp = data.TryGetValue(BlockGrowth.Key, out string growth) ? growth : null,
+                ExtraStamps = data.Where(x => x.Key != key && x.Key != BlockGrowth.Key).ToDictionary(x => x.Key, x => x.Value), Prefab = Prefab(item), X = item.m_gridPos.x, Y = item.m_gridPos.y, Variant = item.m_variant };
+        }
+        /// <summary>
+        /// After an upgrade, gives the new item of the next quality the noted stamps (keys it has
+        /// already keep their values), the variant, and the old place when that slot is free. Does
+        /// nothing when the old item is still there, because then no upgrade happened.
+        /// </summary>
+        internal static void RestoreUpgrade(UpgradeState state)
+        {
+            if (state == null || state.Inventory.ContainsItem(state.Original)) { return; }
+            ItemDrop.ItemData upgraded = state.Inventory.GetAllItems().LastOrDefault(x => Prefab(x) == state.Prefab && x.m_quality == state.Original.m_quality + 1);
+            if (upgraded == null) { return; }
+            upgraded.m_customData ??= new Dictionary<string, string>();
+            var stamps = new Dictionary<string, string>(state.ExtraStamps);
+            if (state.StampKey != null) { stamps[state.StampKey] = state.Stamp; }
+            if (state.GrowthStamp != null) { stamps[BlockGrowth.Key] = state.GrowthStamp; }
+            foreach (var stamp in stamps) if (!upgraded.m_customData.ContainsKey(stamp.Key)) { upgraded.m_customData[stamp.Key] = stamp.Value; }
+            upgraded.m_variant = state.Variant;
+            ItemDrop.ItemData occupant = state.Inventory.GetItemAt(state.X, state.Y);
+            if (occupant == null || occupant == upgraded) { upgraded.m_gridPos = new Vector2i(state.X, state.Y); }
+        }
+        /// <summary>
+        /// Gives every idol prefab in the database its chances and its Blood of the Fallen variant,
+        /// and a recipe at its tier's station and level from the tier's materials. A recipe waits
+        /// until the station prefab is known. Repeatable: a second run finds everything in place.
+        /// </summary>
+        internal static void Recipes()
+        {
+            ObjectDB db = ObjectDB.instance;
+            if (!Active || !db) { return; }
+            foreach (bool battle in new[] { false, true })
+                for (int tier = 0; tier < 8; tier++)
+                {
+                    GameObject prefab = db.GetItemPrefab(IdolFusion.BaseId(tier, battle));
+                    if (!prefab) { continue; }
+                    IdolChance.Register(prefab);
+                    ItemDrop item = prefab.GetComponent<ItemDrop>();
+                    CraftingStation station = ZNetScene.instance ? ZNetScene.instance.m_prefabs.Where(x => x).Select(x => x.GetComponent<CraftingStation>()).FirstOrDefault(x => x && x.name == ProtectionRules.Stations[tier]) : null;
+                    if (!station || db.m_recipes.Any(x => x && x.m_item == item)) { continue; }
+                    var recipe = ScriptableObject.CreateInstance<Recipe>();
+                    recipe.name = "VUU_Recipe_" + prefab.name; recipe.m_item = item; recipe.m_craftingStation = station; recipe.m_minStationLevel = ProtectionRules.Levels[tier];
+                    string[] materials = ProtectionRules.Materials[tier];
+                    recipe.m_resources = Enumerable.Range(0, materials.Length / 2).Where(i => db.GetItemPrefab(materials[i * 2])).Select(i => new Piece.Requirement { m_resItem = db.GetItemPrefab(materials[i * 2]).GetComponent<ItemDrop>(), m_amount = int.Parse(materials[i * 2 + 1]), m_amountPerLevel = 0 }).ToArray();
+                    db.m_recipes.Add(recipe);
+                }
         }
         internal sealed class UpgradeState
         {

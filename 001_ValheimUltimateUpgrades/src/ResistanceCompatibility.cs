@@ -61,6 +61,12 @@ internal static class ResistanceCompatibility
                 return valid;
         }
 
+        /// <summary>
+        /// True while the companion's point system computes resistances, that is whenever its
+        /// binding holds.
+        /// </summary>
+        internal static bool UsesPointSystem() { return Bind(); }
+
         internal static bool Handles(HitData hit, Player player)
         {
                 // Only the local player's hits are handled. Any other player, or a failed binding,

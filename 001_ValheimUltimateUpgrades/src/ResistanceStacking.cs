@@ -82,6 +82,20 @@ namespace ValheimUltimateUpgrades
                 default: return 1.0;
             }
         }
+        /// <summary>
+        /// One source per worn armour piece (its own modifiers and what its idol stamp adds, curse
+        /// included), per status effect, and the belt's blessings. Example: a chest with Fire
+        /// Resistant and a status effect with Fire SlightlyResistant give Product 0.375, Best 0.5.
+        /// </summary>
+        internal static Stack Gather(Player player)
+        {
+            var stack = new Stack();
+            foreach (var item in player.GetInventory().GetEquippedItems().Distinct())
+                if (ProtectionIdols.Armor(item)) stack.Add(item.m_shared.m_damageModifiers.Concat(ProtectionIdols.Added(item)));
+            foreach (var effect in player.GetSEMan().GetStatusEffects()) if (effect is SE_Stats stats) stack.Add(stats.m_mods);
+            stack.Add(Megingjord.Resists(Megingjord.Equipped(player)));
+            return stack;
+        }
         internal static void Apply(HitData hit, HitData.DamageModifiers mods, ref HitData.DamageModifier significant, Character target)
         {
             // The normal calculation runs first, so damage and the significant modifier come out

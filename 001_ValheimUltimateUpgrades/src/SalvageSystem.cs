@@ -152,11 +152,11 @@ internal static class SalvageSystem {
         try{ Patch(h,"Allowed","Allowed",null); Patch(h,"Returns","Returns",null); Patch(h,"RecipeOf",null,"RecipeFallback"); Patch(h,"AtStation","AtStation",null);
             Patch(h,"Salvage","Guard",null); Patch(h,"Place",null,"Style"); Patch(h,"Make","NoLegacyMake","Style"); Patch(h,"Runecarver","NoDisenchant",null);
             SalvageTracking.Install(h); Type gui=OptionalTypes.Find("PathOfValheiman","PassiveTree.CraftSalvage+Gui_Recipe");
-            h.Patch(AccessTools.Method(gui,"Postfix"),null,new HarmonyMethod(typeof(SalvageSystem),"Preview"),null,null,null);
+            h.Patch(AccessTools.Method(gui,"Postfix"),null,new HarmonyMethod(typeof(SalvageSystem),"Preview"),null,null);
             Type panel=OptionalTypes.Find("PathOfValheiman","PassiveTree.CraftSalvage+Gui_Panel");
-            h.Patch(AccessTools.Method(panel,"Postfix"),null,new HarmonyMethod(typeof(SalvageSystem),"Style"),null,null,null);
+            h.Patch(AccessTools.Method(panel,"Postfix"),null,new HarmonyMethod(typeof(SalvageSystem),"Style"),null,null);
             installed=true;
-        }catch(Exception e){ h.UnpatchSelf(); failed=true; Debug.LogError("[VUU] Salvage integration disabled: "+e); }
+        }catch(Exception e){ h.UnpatchAll(h.Id); failed=true; Debug.LogError("[VUU] Salvage integration disabled: "+e); }
     }
     /// <summary>
     /// Throws for a missing method so that Install fails as a whole instead of running with only
@@ -164,7 +164,7 @@ internal static class SalvageSystem {
     /// </summary>
     static void Patch(Harmony h,string name,string pre,string post){
         var m=AccessTools.Method(api,name); if(m==null) throw new MissingMethodException(api.FullName,name);
-        h.Patch(m,pre==null?null:new HarmonyMethod(typeof(SalvageSystem),pre),post==null?null:new HarmonyMethod(typeof(SalvageSystem),post),null,null,null);
+        h.Patch(m,pre==null?null:new HarmonyMethod(typeof(SalvageSystem),pre),post==null?null:new HarmonyMethod(typeof(SalvageSystem),post),null,null);
     }
     /// <summary>
     /// Each prefix that returns false skips the companion's original and uses __result. While

@@ -68,7 +68,7 @@ internal static class SalvageTracking {
     /// </summary>
     static void Hook(Harmony h,Type type,string name,string pre,string post){
         var m=AccessTools.Method(type,name); if(m==null) throw new MissingMethodException(type==null?"PoV type":type.FullName,name);
-        h.Patch(m, pre==null?null:new HarmonyMethod(typeof(SalvageTracking),pre), post==null?null:new HarmonyMethod(typeof(SalvageTracking),post), null, pre==null?null:new HarmonyMethod(typeof(SalvageTracking),"Cleanup"), null);
+        h.Patch(m, pre==null?null:new HarmonyMethod(typeof(SalvageTracking),pre), post==null?null:new HarmonyMethod(typeof(SalvageTracking),post), null, pre==null?null:new HarmonyMethod(typeof(SalvageTracking),"Cleanup"));
     }
     /// <summary>
     /// Totals stack sizes per item id and skips items without one. For example, stacks of 20 and 5

@@ -21,6 +21,25 @@ namespace ValheimUltimateUpgrades
             Baseline>();
 
         /// <summary>
+        /// Records each torch's own blunt and fire growth per level the first time its shared data
+        /// is seen, before the tuning pass scales it. A torch with no growth of its own keeps the
+        /// assumed 1 per level. Example: per-level blunt 2 stays the baseline, so multiplier 1.5
+        /// gives 3 per level on every pass.
+        /// </summary>
+        internal static void Prepare(ObjectDB db)
+        {
+            if (!db || db.m_items == null) return;
+            foreach (GameObject prefab in db.m_items)
+            {
+                ItemDrop drop = prefab && prefab.name == "Torch" ? prefab.GetComponent<ItemDrop>() : null;
+                if (drop == null || drop.m_itemData == null || drop.m_itemData.m_shared == null) continue;
+                HitData.DamageTypes own = drop.m_itemData.m_shared.m_damagesPerLevel;
+                baselines.GetValue(drop.m_itemData.m_shared, shared => new Baseline
+                    { Blunt = own.m_blunt > 0f ? own.m_blunt : 1f, Fire = own.m_fire > 0f ? own.m_fire : 1f });
+            }
+        }
+
+        /// <summary>
         /// Delta that turns growth of applied per level into baseline × multiplier per level.
         /// Example: baseline 1, multiplier 2, applied 0.5, quality 4 gives (2 − 0.5) × 3 = 4.5. The
         /// result is negative when applied exceeds the target, and 0 for quality 1 or below.

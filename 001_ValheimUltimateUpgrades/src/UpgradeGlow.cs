@@ -37,6 +37,8 @@ namespace ValheimUltimateUpgrades
 
         internal static void Apply(ParticleIntensityScaler scaler)
         {
+            // Effects that sit on an item or on a character's equipment are marked on first sight.
+            if (scaler && (scaler.GetComponentInParent<ItemDrop>() || scaler.GetComponentInParent<Humanoid>())) Equipment.GetValue(scaler, _ => new Mark());
             if (!StationLimits.Active || !scaler || !Equipment.TryGetValue(scaler, out Mark ignored)) return;
             // The true argument includes inactive children, so lights enabled later are already
             // dimmed.

@@ -49,7 +49,7 @@ namespace ValheimUltimateUpgrades
             durability = Config.Bind("Durability", "StartingDurabilityPercent", 100.0f, "Base durability as a percentage of the original value. 100 keeps the original durability; 200 doubles it. Durability gained per quality level is unchanged. Restart after changes.\n(Базовая прочность в процентах от исходной. 100 сохраняет исходную прочность, 200 удваивает её. Прирост прочности за уровень качества не меняется. После изменения перезапустите игру.)");
             minimumStation = Config.Bind("Stations", "MinimumStationLevel", 1,
                 "Legacy minimum station level: only applies if the item data supports it. It does not cap recipe requirements. Use each station's Maximum station level setting to remove impossible upgrade requirements. Restart after changes.\n(Устаревшая настройка минимального уровня станции: действует только при поддержке в данных предмета. Она не ограничивает требования рецептов. Для устранения недостижимых требований используйте «Максимальный уровень станции» у каждой станции. После изменения перезапустите игру.)");
-            StationLimits.Initialize(Config);
+            StationLimits.Initialize(Config); ProtectionIdols.Initialize(Config); ResistanceGrowth.Initialize(Config); DisposableKeys.Initialize(Config);
             Harmony h = new Harmony("local.valheim.ultimateupgrades");
             h.PatchAll();
             Logger.LogInfo("Valheim Ultimate Upgrades 1.0.10 started. ReforgedPotential Forge of Potential mechanics are left intact.");
@@ -79,7 +79,7 @@ namespace ValheimUltimateUpgrades
         static object ScaleDamage(object dmg, float factor)
         {
             if (dmg == null) return null;
-            object copy = dmg.GetType().IsValueType ? dmg : Activator.CreateInstance(dmg.GetType());
+            object copy = dmg.GetType().IsValueType ? System.Runtime.CompilerServices.RuntimeHelpers.GetObjectValue(dmg) : Activator.CreateInstance(dmg.GetType());
             foreach (FieldInfo f in dmg.GetType().GetFields(Flags)) if (f.FieldType == typeof(float)) f.SetValue(copy, (float)f.GetValue(dmg) * factor);
             return copy;
         }
@@ -189,6 +189,11 @@ namespace ValheimUltimateUpgrades
         /// Stays false until the enable setting has been bound.
         /// </summary>
         internal static bool Active { get { return enabled != null && enabled.Value; } }
+        /// <summary>
+        /// Keeps the plugin's config for the station entries and binds the shared General/Enabled
+        /// switch. The plugin bound that definition already, so the loader hands back its entry.
+        /// </summary>
+        internal static void Initialize(ConfigFile file) { config = file; enabled = file.Bind("General", "Enabled", true, ""); }
         /// <summary>
         /// Returns 0 when inactive. The per-item torch value replaces the global multiplier, and
         /// only when per-item overrides are on. NaN, infinity and negatives all become 0.
