@@ -64,6 +64,13 @@ namespace Tests
             Player.GetInventory().GetAllItems().Clear();
         }
 
+        /// <summary>Switches the game's language until the returned scope ends.</summary>
+        public static IDisposable Language(string language)
+        {
+            Localization.instance.SetupLanguage(language);
+            return new Scope(() => Localization.instance.SetupLanguage("English"));
+        }
+
         public static void Frames(int count = 1) { for (int i = 0; i < count; i++) Engine.RunFrame(); }
 
         sealed class Scope : IDisposable
