@@ -73,6 +73,47 @@ namespace Tests
 
         public static void Frames(int count = 1) { for (int i = 0; i < count; i++) Engine.RunFrame(); }
 
+        /// <summary>Presses a key for one frame.</summary>
+        public static void Press(KeyCode key)
+        {
+            Input.SetKey(key, true); Frames(); Input.SetKey(key, false); Frames();
+        }
+
+        /// <summary>Every text shown on screen now.</summary>
+        public static string[] Texts()
+        {
+            return Resources.FindObjectsOfTypeAll<TMPro.TMP_Text>().Where(t => t.gameObject.activeInHierarchy).Select(t => t.text).ToArray();
+        }
+
+        /// <summary>Clicks the shown button whose label starts with the text, then runs a frame.</summary>
+        public static void Click(string label)
+        {
+            UnityEngine.UI.Button button = Resources.FindObjectsOfTypeAll<UnityEngine.UI.Button>().Last(b => b.gameObject.activeInHierarchy && b.interactable && b.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text.StartsWith(label)));
+            button.onClick.Invoke();
+            Frames();
+        }
+
+        /// <summary>Opens the inventory at a station of the kind, standing beside it at the given level.</summary>
+        public static CraftingStation AtStation(string name, int level = 1)
+        {
+            CraftingStation station = UnityEngine.Object.Instantiate(World.Station(name).gameObject, new Vector3(1, 0, 0), Quaternion.identity).GetComponent<CraftingStation>();
+            station.m_level = level;
+            Player.transform.position = Vector3.zero;
+            Player.m_currentStation = station;
+            InventoryGui.instance.Show(null);
+            // Long enough for the idol window to look at the interface again (once a second).
+            Frames(60);
+            return station;
+        }
+
+        /// <summary>Closes the inventory and leaves the station.</summary>
+        public static void LeaveStation()
+        {
+            InventoryGui.instance.Hide();
+            Player.m_currentStation = null;
+            Frames(2);
+        }
+
         sealed class Scope : IDisposable
         {
             readonly Action end;

@@ -376,7 +376,7 @@ public partial class ProtectionIdolUI : MonoBehaviour
     {
       salvageMode=false;
       if (!ProtectionIdols.AtForge()||ProtectionIdols.Busy()) return;
-      if (!canvas) Build(); AttachStationButton(); Open = true; confirm = false; message = ""; query = ""; filter = 0;
+      if (!canvas) Build(); AttachStationButton(); Open = true; confirm = false; fusionHelp = false; message = ""; query = ""; filter = 0;
       List<ItemDrop.ItemData> inv = Player.m_localPlayer.GetInventory().GetAllItems();
       selected = inv.FirstOrDefault(x => ProtectionIdols.Eligible(x) && x.m_quality >= 4 && !ProtectionIdols.Blocks(x, battle?"local.valheim.ultimateupgrades.battle.v1":"local.valheim.ultimateupgrades.protection.v1"));
       tier = Enumerable.Range(0, 8).FirstOrDefault(x => Count(x) > 0 && ProtectionIdols.CanUseIdol(Player.m_localPlayer.GetCurrentCraftingStation(), x));

@@ -31,9 +31,11 @@ namespace ValheimUltimateUpgrades
         internal static readonly int[][] LegacySlots = { new[] { 3, 2 }, new[] { 2, 3 }, new[] { 0, 1 }, new[] { 5, 3, 2 }, new[] { 3, 5, 2 }, new[] { 0, 2, 5 }, new[] { 0, 3, 5 }, new[] { 0, 5, 1 } };
         internal static readonly int[][] Version2Slots = { new[] { 3, 2 }, new[] { 2, 5 }, new[] { 5, 3, 2 }, new[] { 5, 3, 0 }, new[] { 3, 5, 2 }, new[] { 3, 5, 0 }, new[] { 0, 2, 5 }, new[] { 0, 3, 5 }, new[] { 0, 5, 1 } };
         /// <summary>
-        /// Indexed by tier. The n-th chosen type receives the n-th modifier value.
+        /// Indexed by tier. The n-th chosen type receives the n-th modifier value, a
+        /// HitData.DamageModifier as Rank, Added and the window read it: 5 VeryResistant (Strong),
+        /// 1 Resistant, 7 SlightlyResistant, the three degrees Degree and IdolCurse.Weakness know.
         /// </summary>
-        internal static readonly int[][] Slots = { new[] { 3, 2 }, new[] { 2, 5 }, new[] { 5, 3, 2 }, new[] { 5, 3, 0 }, new[] { 3, 5, 2 }, new[] { 3, 5, 0 }, new[] { 0, 2, 5 }, new[] { 0, 3, 5 }, new[] { 0, 5, 1 } };
+        internal static readonly int[][] Slots = { new[] { 5, 5 }, new[] { 5, 5 }, new[] { 5, 5, 5 }, new[] { 5, 5, 5 }, new[] { 5, 5, 5 }, new[] { 5, 5, 5 }, new[] { 5, 5, 5 }, new[] { 5, 5, 5 }, new[] { 5, 5, 1 } };
         internal static readonly string[] Names = { "Огневая", "Ледяная", "Громовая", "Кислотная", "Кровная", "Духовная", "Пыльная", "Проклятая" };
         internal static readonly string[] Stations = { "piece_workbench", "forge", "forge", "forge", "forge", "forge", "blackforge", "blackforge", "blackforge" };
         internal static readonly int[] Levels = { 1, 1, 1, 2, 3, 4, 1, 2, 3 };

@@ -11,9 +11,11 @@ namespace UnityEngine
     public static class Engine
     {
         internal static readonly List<Behaviour> Behaviours = new List<Behaviour>();
+        internal static readonly List<Object> Doomed = new List<Object>();
 
         /// <summary>One frame: Start on behaviours that have not started, then Update, then
-        /// LateUpdate on every live behaviour; then the frame's key and button presses end.</summary>
+        /// LateUpdate on every live behaviour; then objects destroyed during the frame go and the
+        /// frame's key and button presses end.</summary>
         public static void RunFrame()
         {
             Time.frameCount++;
@@ -22,6 +24,8 @@ namespace UnityEngine
             foreach (Behaviour b in Live()) if (!b.started && b.live) { b.started = true; b.Message("Start"); }
             foreach (Behaviour b in Live()) if (b.live) b.Message("Update");
             foreach (Behaviour b in Live()) if (b.live) b.Message("LateUpdate");
+            foreach (Object doomed in Doomed.ToArray()) if (doomed) doomed.Dispose();
+            Doomed.Clear();
             Input.EndFrame();
         }
 

@@ -132,9 +132,10 @@ namespace UnityEngine
         internal override void Dispose()
         {
             if (destroyed) return;
-            foreach (Transform child in transform.Children.ToArray()) child.gameObject.Dispose();
+            Transform own = transform;
+            foreach (Transform child in own.Children.ToArray()) child.gameObject.Dispose();
+            own.SetParent(null, false);
             foreach (Component c in Components.ToArray()) c.Dispose();
-            transform.SetParent(null, false);
             Live.Remove(this);
             base.Dispose();
         }

@@ -30,9 +30,10 @@ namespace UnityEngine
         public override string ToString() { return name + " (" + GetType().FullName + ")"; }
         public int GetInstanceID() { return GetHashCode(); }
 
-        public static void Destroy(Object o) { if (o) o.Dispose(); }
+        /// <summary>As in the engine, the object goes at the end of the current frame.</summary>
+        public static void Destroy(Object o) { if (o) Engine.Doomed.Add(o); }
         public static void Destroy(Object o, float delay) { Destroy(o); }
-        public static void DestroyImmediate(Object o) { Destroy(o); }
+        public static void DestroyImmediate(Object o) { if (o) o.Dispose(); }
         public static void DontDestroyOnLoad(Object o) { }
         internal virtual void Dispose() { destroyed = true; }
 
