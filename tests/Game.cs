@@ -93,6 +93,25 @@ namespace Tests
             Frames();
         }
 
+        /// <summary>The floating texts (damage numbers, notices) that the action brought up.</summary>
+        public static string[] NewPopups(Action action)
+        {
+            var before = new System.Collections.Generic.HashSet<TMPro.TMP_Text>(DamageText.instance.GetComponentsInChildren<TMPro.TMP_Text>(true));
+            action();
+            return DamageText.instance.GetComponentsInChildren<TMPro.TMP_Text>(true).Where(t => !before.Contains(t)).Select(t => t.text).ToArray();
+        }
+
+        /// <summary>A networked object of the world with the component, at a point on screen.</summary>
+        public static T Spawn<T>(string name, Vector3 position) where T : Component
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            go.transform.position = position;
+            go.AddComponent<ZNetView>();
+            T component = go.AddComponent<T>();
+            return component;
+        }
+
         /// <summary>Opens the inventory at a station of the kind, standing beside it at the given level.</summary>
         public static CraftingStation AtStation(string name, int level = 1)
         {
