@@ -25,3 +25,32 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    public class WithoutOtherPluginsTests : System.IDisposable
+    {
+        public WithoutOtherPluginsTests() { Game.Boot(); Game.ClearPlayer(); }
+        public void Dispose() { Game.LeaveStation(); Game.ClearPlayer(); }
+
+        [Fact]
+        public void BridgesStayOffQuietlyAndTheVanillaLayoutAndNamesStay()
+        {
+            int start = Game.Boot().Log.Length;
+            ItemDrop.ItemData crossbow = Game.Give("CrossbowArbalest", 3);
+            Game.Player.EquipItem(crossbow);
+            Game.AtStation("forge");
+            Game.Player.QueueReloadAction();
+            Game.Frames(200);
+            InventoryGui.instance.UpdateCraftingPanel();
+            Assert.Contains("Instant Reload: 6%", ItemDrop.ItemData.GetTooltip(crossbow, 3, false, 0));
+            Assert.Contains(UnityEngine.Resources.FindObjectsOfTypeAll<UnityEngine.RectTransform>(), r => r.name == "VUU_VanillaProtection" && r.gameObject.activeInHierarchy);
+            ItemDrop.ItemData scythe = Game.Shared("SwordIron").Clone();
+            scythe.m_shared = new ItemDrop.ItemData.SharedData { m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon, m_skillType = (Skills.SkillType)1001 };
+            Assert.Contains("$skill_1001: <color=orange>+10</color>", ItemDrop.ItemData.GetTooltip(scythe, 10, false, 0));
+            string log = Game.Boot().Log.Substring(start);
+            Assert.DoesNotContain("[Unity exception]", log);
+            Assert.DoesNotContain("[VUU]", log);
+        }
+    }
+}

@@ -114,7 +114,7 @@ namespace ValheimUltimateUpgrades
     var label=Text(row,"Label");var cur=Text(row,"Cur");var arrow=Text(row,"Arrow");var shown=Text(row,"Value");var delta=Text(row,"Delta");
     // Each row is at least 27 high plus 10 padding. Its texts get rowH-8, leaving a margin above
     // the divider line.
-    float rowH=Mathf.Max(27f,Mathf.Max(Height(label,labelW-8),Mathf.Max(Height(cur,curW-8),Mathf.Max(Height(shown,valueW-8),Height(delta,deltaW-4)))) + 10f);
+    float rowH=Mathf.Max(27f,Mathf.Max(Height(label,labelW-8),Mathf.Max(Height(cur,curW-8),Mathf.Max(Height(shown,valueW-8),Height(delta,deltaW-4))))) + 10f;
     root.anchoredPosition=new Vector2(0,-y);root.sizeDelta=new Vector2(w,rowH);
     Place(label,0,labelW-8,rowH-8,TextAlignmentOptions.TopLeft);Place(cur,curX,curW-8,rowH-8,TextAlignmentOptions.TopRight);Place(arrow,arrowX,arrowW,rowH-8,TextAlignmentOptions.Top);Place(shown,valueX,valueW-8,rowH-8,TextAlignmentOptions.TopRight);Place(delta,deltaX,deltaW-4,rowH-8,TextAlignmentOptions.TopRight);
     var line=Field(row,"Line") as Image;if(line){var r=line.rectTransform;r.anchorMin=r.anchorMax=r.pivot=new Vector2(0,1);r.anchoredPosition=new Vector2(0,-rowH+2);r.sizeDelta=new Vector2(w,1);}

@@ -40,6 +40,28 @@ namespace ValheimUltimateUpgrades
             }
             catch (Exception error) { failed = true; UnityEngine.Debug.LogWarning("[VUU] Resistance panel compatibility unavailable: " + error.Message); }
         }
+        /// <summary>
+        /// While this mod owns the resistance maths, each resistance tile shows its totals: the
+        /// type's name, the share of damage taken off (as in the Total Resistances tooltip), the
+        /// type colour, the term, a weakness flag, and beneath it the player's native degree.
+        /// </summary>
+        private static void Refresh(object __instance)
+        {
+            Player player = Player.m_localPlayer;
+            if (!StationLimits.Active || ResistanceCompatibility.UsesPointSystem() || !player) return;
+            double[] remaining = ResistanceTotals.Current(player, null);
+            HitData.DamageModifiers native = player.GetDamageModifiers();
+            var defs = (Array)definitions.GetValue(__instance); var list = (System.Collections.IList)tiles.GetValue(__instance);
+            for (int i = 0; i < defs.Length && i < list.Count; i++)
+            {
+                object def = defs.GetValue(i); var type = (HitData.DamageType)damageType.GetValue(def);
+                int index = Array.IndexOf(ResistanceStacking.Types, type);
+                if (index < 0) continue;
+                UnityEngine.ColorUtility.TryParseHtmlString(ResistanceTotals.TypeColor(type), out UnityEngine.Color color);
+                set.Invoke(list[i], new object[] { Localization.instance.Localize((string)token.GetValue(def)), ResistanceTotals.Percent(remaining[index]), color, term.GetValue(def), remaining[index] > 1 });
+                sub.Invoke(list[i], new object[] { Localization.instance.Localize("$inventory_" + native.GetModifier(type).ToString().ToLowerInvariant()) });
+            }
+        }
         [HarmonyLib.HarmonyPatch(typeof(InventoryGui), "Update")]
         private static class Discover
         {
