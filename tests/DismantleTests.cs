@@ -49,6 +49,19 @@ namespace Tests
         }
 
         [Fact]
+        public void MaterialsThatDoNotFitAreDroppedNearThePlayer()
+        {
+            ItemDrop.ItemData sword = InBag("SwordIron", 2);
+            while (Game.Player.GetInventory().AddItem(World.Item("Resin"), 50) != null) { }
+            Game.AtStation("forge");
+            Game.Click("DISMANTLE");
+            Game.Click("Dismantle");
+            Assert.False(Game.Player.GetInventory().ContainsItem(sword));
+            Assert.Equal(15, Count("Iron"));
+            Assert.Equal(2, Object.FindObjectsOfType<ItemDrop>().Where(d => d.name.StartsWith("Wood")).Sum(d => d.m_itemData.m_stack));
+        }
+
+        [Fact]
         public void LedgerRecordsUpgradesAndIdolsAndDismantlingReturnsThem()
         {
             ItemDrop.ItemData sword = InBag("SwordIron", 3);

@@ -40,10 +40,14 @@ namespace Tests
             Game.Click("Confirm permanent choice");
             Assert.Equal("3|1|Blunt,Pierce", sword.m_customData[Protection]);
             Assert.Equal(1, Stock("Upgrader1Armor"));
-            Game.Press(KeyCode.F8);
+            Game.Press(KeyCode.Escape);
             Assert.True(Game.Player.TakeInput());
             Game.Press(KeyCode.F8);
             Assert.False(Game.Player.TakeInput());
+            Game.Give("AxeBronze", 4);
+            Resources.FindObjectsOfTypeAll<TMPro.TMP_InputField>().Single(f => f.gameObject.activeInHierarchy).text = "axe";
+            Assert.Contains(Game.Texts(), t => t.StartsWith("$item_axebronze"));
+            Assert.DoesNotContain(Game.Texts(), t => t.StartsWith("$item_swordiron\nQuality 4"));
             Game.Player.transform.position = new Vector3(20, 0, 0);
             Game.Frames();
             Assert.True(Game.Player.TakeInput());
