@@ -65,13 +65,7 @@ namespace Tests
         [Fact]
         public void MasterToolsFellTreesAndBreakVeins()
         {
-            MineRock5 vein = Game.Spawn<MineRock5>("Vein", Point);
-            for (int i = 0; i < 3; i++)
-            {
-                var area = new GameObject("Area" + i); area.transform.SetParent(vein.transform, false);
-                vein.m_hitAreas.Add(new MineRock5.HitArea { m_collider = area.AddComponent<Collider>() });
-            }
-            vein.gameObject.SetActive(true);
+            MineRock5 vein = Game.Vein(3, Point);
             HitData strike = Hit(new HitData.DamageTypes { m_pickaxe = 10 });
             strike.m_skill = Skills.SkillType.Pickaxes; strike.m_itemLevel = 10; strike.m_hitCollider = vein.m_hitAreas[1].m_collider;
             UnityEngine.Random.Next.Enqueue(0.1f);
@@ -98,13 +92,7 @@ namespace Tests
             tree.gameObject.SetActive(true);
             tree.m_nview.GetZDO().Set(ZDOVars.s_health, 12.2f);
             Assert.Equal("$tree_beech\nHP: 13 / 40", tree.GetComponent<HoverText>().GetHoverText());
-            MineRock5 vein = Game.Spawn<MineRock5>("Vein", Point);
-            for (int i = 0; i < 3; i++)
-            {
-                var area = new GameObject("Area" + i); area.transform.SetParent(vein.transform, false);
-                vein.m_hitAreas.Add(new MineRock5.HitArea { m_collider = area.AddComponent<Collider>() });
-            }
-            vein.gameObject.SetActive(true);
+            MineRock5 vein = Game.Vein(3, Point);
             HitData hit = Hit(new HitData.DamageTypes { m_pickaxe = 20 });
             hit.m_hitCollider = vein.m_hitAreas[0].m_collider;
             vein.Damage(hit);

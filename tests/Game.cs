@@ -112,6 +112,19 @@ namespace Tests
             return component;
         }
 
+        /// <summary>An ore deposit of the given number of areas, each with its own collider.</summary>
+        public static MineRock5 Vein(int areas, Vector3 position)
+        {
+            MineRock5 vein = Spawn<MineRock5>("Vein", position);
+            for (int i = 0; i < areas; i++)
+            {
+                var area = new GameObject("Area" + i); area.transform.SetParent(vein.transform, false);
+                vein.m_hitAreas.Add(new MineRock5.HitArea { m_collider = area.AddComponent<Collider>() });
+            }
+            vein.gameObject.SetActive(true);
+            return vein;
+        }
+
         /// <summary>Opens the inventory at a station of the kind, standing beside it at the given level.</summary>
         public static CraftingStation AtStation(string name, int level = 1)
         {

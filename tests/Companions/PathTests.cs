@@ -77,13 +77,7 @@ namespace Tests
             troll.gameObject.SetActive(true);
             Assert.EndsWith("Crit!</b></color></link>", Game.NewPopups(() => troll.Damage(new HitData { m_damage = new HitData.DamageTypes { m_slash = 10 }, m_attacker = Game.Player }))[0]);
             Stat("OreBlockOneHitChance", 0.15f);
-            MineRock5 vein = Game.Spawn<MineRock5>("Vein", new Vector3(600, 500, 0));
-            for (int i = 0; i < 2; i++)
-            {
-                var area = new GameObject("Area" + i); area.transform.SetParent(vein.transform, false);
-                vein.m_hitAreas.Add(new MineRock5.HitArea { m_collider = area.AddComponent<Collider>() });
-            }
-            vein.gameObject.SetActive(true);
+            MineRock5 vein = Game.Vein(2, new Vector3(600, 500, 0));
             var strike = new HitData { m_damage = new HitData.DamageTypes { m_pickaxe = 10 }, m_attacker = Game.Player, m_skill = Skills.SkillType.Pickaxes, m_itemLevel = 10, m_hitCollider = vein.m_hitAreas[0].m_collider };
             UnityEngine.Random.Next.Enqueue(0.3f); UnityEngine.Random.Next.Enqueue(0f);
             vein.Damage(strike);
