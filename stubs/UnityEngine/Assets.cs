@@ -14,13 +14,11 @@ namespace UnityEngine
         public RenderMode renderMode;
         public int sortingOrder;
         public Camera worldCamera;
-        public float scaleFactor = 1;
     }
 
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha = 1;
-        public bool interactable = true, blocksRaycasts = true;
     }
 
     public sealed class Camera : Behaviour
@@ -37,9 +35,6 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        readonly Dictionary<string, float> floats = new Dictionary<string, float>();
-        readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
-        readonly HashSet<string> keywords = new HashSet<string>();
         readonly HashSet<string> properties;
 
         /// <summary>Not an engine member: a material whose shader has these properties.</summary>
@@ -48,17 +43,11 @@ namespace UnityEngine
         {
             name = source.name;
             properties = new HashSet<string>(source.properties);
-            foreach (var p in source.floats) floats[p.Key] = p.Value;
-            foreach (var p in source.colors) colors[p.Key] = p.Value;
-            keywords.UnionWith(source.keywords);
         }
         public bool HasProperty(string property) { return properties.Contains(property); }
-        public void SetFloat(string property, float value) { floats[property] = value; }
-        public float GetFloat(string property) { return floats.TryGetValue(property, out float v) ? v : 0; }
-        public void SetColor(string property, Color value) { colors[property] = value; }
-        public Color GetColor(string property) { return colors.TryGetValue(property, out Color c) ? c : Color.clear; }
-        public void EnableKeyword(string keyword) { keywords.Add(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return keywords.Contains(keyword); }
+        public void SetFloat(string property, float value) { }
+        public void SetColor(string property, Color value) { }
+        public void EnableKeyword(string keyword) { }
     }
 
     public enum TextureFormat { RGBA32 = 4 }
@@ -68,14 +57,12 @@ namespace UnityEngine
 
     public sealed class Texture2D : Object
     {
-        readonly Color[] pixels;
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; pixels = new Color[width * height]; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; }
         public int width { get; }
         public int height { get; }
         public TextureWrapMode wrapMode;
         public FilterMode filterMode;
-        public void SetPixels(Color[] colors) { Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length)); }
-        public Color GetPixel(int x, int y) { return pixels[y * width + x]; }
+        public void SetPixels(Color[] colors) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
@@ -106,14 +93,11 @@ namespace UnityEngine
     public static class Random
     {
         static System.Random source = new System.Random();
-        /// <summary>Not an engine member: makes the sequence repeatable.</summary>
-        public static void InitState(int seed) { source = new System.Random(seed); }
         /// <summary>Not an engine member: the values the next draws of value return, in order,
         /// before the random sequence resumes (a test's own call sets it).</summary>
         public static readonly Queue<float> Next = new Queue<float>();
         public static float value { get { return Next.Count > 0 ? Next.Dequeue() : (float)source.NextDouble(); } }
         public static int Range(int min, int max) { return max <= min ? min : source.Next(min, max); }
-        public static float Range(float min, float max) { return min + (max - min) * value; }
     }
 
     public static class Resources

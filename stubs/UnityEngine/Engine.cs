@@ -37,15 +37,11 @@ namespace UnityEngine
         public static int frameCount;
         public static float time, unscaledTime;
         public static float deltaTime = 0.02f;
-        public static float unscaledDeltaTime { get { return deltaTime; } }
-        public static float fixedDeltaTime = 0.02f;
-        public static float timeScale = 1;
-        public static float realtimeSinceStartup { get { return unscaledTime; } }
     }
 
     public static class Input
     {
-        static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>(), Down = new HashSet<KeyCode>(), Up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>(), Down = new HashSet<KeyCode>();
         static readonly bool[] ButtonHeld = new bool[3], ButtonDown = new bool[3], ButtonUp = new bool[3];
         public static Vector3 mousePosition;
 
@@ -53,7 +49,7 @@ namespace UnityEngine
         public static void SetKey(KeyCode key, bool held)
         {
             if (held && Held.Add(key)) Down.Add(key);
-            if (!held && Held.Remove(key)) Up.Add(key);
+            if (!held) Held.Remove(key);
         }
         /// <summary>Not an engine member: presses (or releases) a mouse button for the next frame.</summary>
         public static void SetMouseButton(int button, bool held)
@@ -64,13 +60,12 @@ namespace UnityEngine
         }
         internal static void EndFrame()
         {
-            Down.Clear(); Up.Clear();
+            Down.Clear();
             for (int i = 0; i < 3; i++) ButtonDown[i] = ButtonUp[i] = false;
         }
 
         public static bool GetKey(KeyCode key) { return Held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return Down.Contains(key); }
-        public static bool GetKeyUp(KeyCode key) { return Up.Contains(key); }
         public static bool GetMouseButton(int button) { return ButtonHeld[button]; }
         public static bool GetMouseButtonDown(int button) { return ButtonDown[button]; }
         public static bool GetMouseButtonUp(int button) { return ButtonUp[button]; }
@@ -78,10 +73,7 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        Delete = 127, F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-        RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
-        Mouse0 = 323, Mouse1 = 324, Mouse2 = 325
+        Escape = 27, F8 = 289, LeftControl = 306
     }
 
     public static class Screen
@@ -92,13 +84,10 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isBatchMode;
-        public static bool isPlaying = true;
-        public static string version = "0.0.0";
     }
 
     public static class Debug
     {
-        public static void Log(object message) { Console.WriteLine("[Unity] " + message); }
         public static void LogWarning(object message) { Console.WriteLine("[Unity warning] " + message); }
         public static void LogError(object message) { Console.WriteLine("[Unity error] " + message); }
         public static void LogException(Exception exception) { Console.WriteLine("[Unity exception] " + exception); }

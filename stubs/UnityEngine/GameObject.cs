@@ -12,8 +12,6 @@ namespace UnityEngine
         internal static readonly List<GameObject> Live = new List<GameObject>();
         internal readonly List<Component> Components = new List<Component>();
         bool active = true;
-        public int layer;
-        public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
@@ -29,7 +27,6 @@ namespace UnityEngine
         public GameObject gameObject { get { return this; } }
         public bool activeSelf { get { return active; } }
         public bool activeInHierarchy { get { return active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
-        public bool isStatic;
 
         public void SetActive(bool value)
         {
@@ -78,8 +75,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() { return Components.OfType<T>().FirstOrDefault(); }
         public Component GetComponent(Type type) { return Components.FirstOrDefault(type.IsInstanceOfType); }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public T[] GetComponents<T>() { return Components.OfType<T>().ToArray(); }
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
         public Component GetComponentInChildren(Type type) { return GetComponentInChildren(type, false); }
@@ -114,7 +109,7 @@ namespace UnityEngine
 
         internal GameObject CopyTree(Dictionary<object, object> map, Transform parent)
         {
-            var copy = new GameObject(name) { active = active, layer = layer, tag = tag };
+            var copy = new GameObject(name) { active = active };
             map[this] = copy;
             if (transform is RectTransform) copy.ReplaceTransform(new RectTransform());
             copy.transform.CopyFrom(transform);
@@ -139,9 +134,6 @@ namespace UnityEngine
             Live.Remove(this);
             base.Dispose();
         }
-
-        public static GameObject Find(string name) { return Live.FirstOrDefault(g => g.activeInHierarchy && g.name == name); }
-        public void SendMessage(string method) { foreach (Component c in Components.ToArray()) if (c is MonoBehaviour m) m.Message(method); }
     }
 
     public class Component : Object
@@ -150,11 +142,8 @@ namespace UnityEngine
         public GameObject gameObject { get { return owner; } }
         public Transform transform { get { return owner?.transform; } }
         public override string name { get { return owner != null ? owner.name : base.name; } set { if (owner != null) owner.name = value; else base.name = value; } }
-        public string tag { get { return owner.tag; } set { owner.tag = value; } }
         public T GetComponent<T>() { return owner.GetComponent<T>(); }
         public Component GetComponent(Type type) { return owner.GetComponent(type); }
-        public bool TryGetComponent<T>(out T component) { return owner.TryGetComponent(out component); }
-        public T[] GetComponents<T>() { return owner.GetComponents<T>(); }
         public T GetComponentInChildren<T>() { return owner.GetComponentInChildren<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive) { return owner.GetComponentInChildren<T>(includeInactive); }
         public Component GetComponentInChildren(Type type) { return owner.GetComponentInChildren(type); }
@@ -222,9 +211,5 @@ namespace UnityEngine
         }
     }
 
-    public class MonoBehaviour : Behaviour
-    {
-        public void Invoke(string method, float delay) { Message(method); }
-        public void CancelInvoke() { }
-    }
+    public class MonoBehaviour : Behaviour { }
 }

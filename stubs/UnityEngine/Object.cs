@@ -28,7 +28,6 @@ namespace UnityEngine
         public override bool Equals(object other) { return other is Object o ? this == o : other == null && !this; }
         public override int GetHashCode() { return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this); }
         public override string ToString() { return name + " (" + GetType().FullName + ")"; }
-        public int GetInstanceID() { return GetHashCode(); }
 
         /// <summary>As in the engine, the object goes at the end of the current frame.</summary>
         public static void Destroy(Object o) { if (o) Engine.Doomed.Add(o); }

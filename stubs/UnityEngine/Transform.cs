@@ -31,9 +31,6 @@ namespace UnityEngine
         }
         public Quaternion rotation { get { return localRotation; } set { localRotation = value; } }
         public Vector3 lossyScale { get { Vector3 s = localScale; for (Transform t = parentTransform; t != null; t = t.parentTransform) s = Vector3.Scale(s, t.localScale); return s; } }
-        public Vector3 forward { get { return Vector3.forward; } }
-        public Vector3 up { get { return Vector3.up; } }
-        public Vector3 right { get { return Vector3.right; } }
 
         public Vector3 TransformPoint(Vector3 local) { return position + Vector3.Scale(local, lossyScale); }
         public Vector3 InverseTransformPoint(Vector3 world)
@@ -56,9 +53,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() { if (parentTransform == null) return; parentTransform.Children.Remove(this); parentTransform.Children.Add(this); }
-        public void SetAsFirstSibling() { if (parentTransform == null) return; parentTransform.Children.Remove(this); parentTransform.Children.Insert(0, this); }
-        public void SetSiblingIndex(int index) { if (parentTransform == null) return; parentTransform.Children.Remove(this); parentTransform.Children.Insert(Mathf.Clamp(index, 0, parentTransform.Children.Count), this); }
-        public int GetSiblingIndex() { return parentTransform == null ? 0 : parentTransform.Children.IndexOf(this); }
         public bool IsChildOf(Transform other) { for (Transform t = this; t != null; t = t.parentTransform) if (t == other) return true; return false; }
 
         /// <summary>Finds a descendant by a name path such as "a/b".</summary>
@@ -110,21 +104,6 @@ namespace UnityEngine
             set { Vector2 d = value - offsetMax; sizeDelta += d; anchoredPosition += Vector2.Scale(d, pivot); }
         }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Rect pr = ParentRect != null ? ParentRect.rect : new Rect(0, 0, Screen.width, Screen.height);
-            if (axis == Axis.Horizontal) sizeDelta.x = size - (anchorMax.x - anchorMin.x) * pr.width;
-            else sizeDelta.y = size - (anchorMax.y - anchorMin.y) * pr.height;
-        }
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            bool horizontal = edge == Edge.Left || edge == Edge.Right;
-            bool end = edge == Edge.Right || edge == Edge.Top;
-            float anchor = end ? 1 : 0;
-            if (horizontal) { anchorMin.x = anchorMax.x = anchor; sizeDelta.x = size; anchoredPosition.x = end ? -inset - size * (1 - pivot.x) : inset + size * pivot.x; }
-            else { anchorMin.y = anchorMax.y = anchor; sizeDelta.y = size; anchoredPosition.y = end ? -inset - size * (1 - pivot.y) : inset + size * pivot.y; }
-        }
-
         /// <summary>The local position of the pivot in the parent's space.</summary>
         internal Vector2 LocalPivot
         {
@@ -149,12 +128,6 @@ namespace UnityEngine
             corners[2] = origin + new Vector3(r.xMax * s.x, r.yMax * s.y);
             corners[3] = origin + new Vector3(r.xMax * s.x, r.yMin * s.y);
         }
-        public void GetLocalCorners(Vector3[] corners)
-        {
-            Rect r = rect;
-            corners[0] = new Vector3(r.xMin, r.yMin); corners[1] = new Vector3(r.xMin, r.yMax);
-            corners[2] = new Vector3(r.xMax, r.yMax); corners[3] = new Vector3(r.xMax, r.yMin);
-        }
 
         internal Vector3 WorldPivot
         {
@@ -174,8 +147,5 @@ namespace UnityEngine
             base.CopyFrom(other);
             if (other is RectTransform r) { anchorMin = r.anchorMin; anchorMax = r.anchorMax; pivot = r.pivot; anchoredPosition = r.anchoredPosition; sizeDelta = r.sizeDelta; }
         }
-
-        public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
     }
 }
