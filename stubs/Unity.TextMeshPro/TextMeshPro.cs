@@ -61,9 +61,7 @@ namespace TMPro
             }
             return new Vector2(widest, lines * lineHeight);
         }
-        public float preferredHeight { get { return GetPreferredValues(text, rectTransform != null ? rectTransform.rect.width : float.PositiveInfinity, float.PositiveInfinity).y; } }
         public void UpdateMeshPadding() { }
-        public void ForceMeshUpdate() { }
     }
 
     public class TextMeshProUGUI : TMP_Text { }

@@ -42,7 +42,7 @@ namespace UnityEngine
     public static class Input
     {
         static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>(), Down = new HashSet<KeyCode>();
-        static readonly bool[] ButtonHeld = new bool[3], ButtonDown = new bool[3], ButtonUp = new bool[3];
+        static readonly bool[] ButtonHeld = new bool[3], ButtonDown = new bool[3];
         public static Vector3 mousePosition;
 
         /// <summary>Not an engine member: presses (or releases) a key for the next frame.</summary>
@@ -55,20 +55,18 @@ namespace UnityEngine
         public static void SetMouseButton(int button, bool held)
         {
             if (held && !ButtonHeld[button]) ButtonDown[button] = true;
-            if (!held && ButtonHeld[button]) ButtonUp[button] = true;
             ButtonHeld[button] = held;
         }
         internal static void EndFrame()
         {
             Down.Clear();
-            for (int i = 0; i < 3; i++) ButtonDown[i] = ButtonUp[i] = false;
+            for (int i = 0; i < 3; i++) ButtonDown[i] = false;
         }
 
         public static bool GetKey(KeyCode key) { return Held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return Down.Contains(key); }
         public static bool GetMouseButton(int button) { return ButtonHeld[button]; }
         public static bool GetMouseButtonDown(int button) { return ButtonDown[button]; }
-        public static bool GetMouseButtonUp(int button) { return ButtonUp[button]; }
     }
 
     public enum KeyCode

@@ -170,7 +170,6 @@ namespace UnityEngine
             get { return isEnabled; }
             set { isEnabled = value; if (awoken && owner != null) ActiveChanged(owner.activeInHierarchy); }
         }
-        public bool isActiveAndEnabled { get { return isEnabled && owner != null && owner.activeInHierarchy; } }
 
         internal void ActiveChanged(bool nowActive)
         {

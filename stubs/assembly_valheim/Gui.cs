@@ -201,11 +201,6 @@ public class InventoryGrid : MonoBehaviour
     {
         m_onSelected?.Invoke(this, inventory?.GetItemAt(element.m_pos.x, element.m_pos.y), element.m_pos);
     }
-
-    public void OnRightClick(InventoryElement element)
-    {
-        m_onRightClick?.Invoke(this, inventory?.GetItemAt(element.m_pos.x, element.m_pos.y), element.m_pos);
-    }
 }
 
 public class DamageText : MonoBehaviour

@@ -53,11 +53,6 @@ public class ItemDrop : MonoBehaviour
         }
 
         public Sprite GetIcon() { return m_shared.m_icons != null && m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null; }
-        public bool IsWeapon()
-        {
-            ItemType t = m_shared.m_itemType;
-            return t == ItemType.OneHandedWeapon || t == ItemType.TwoHandedWeapon || t == ItemType.TwoHandedWeaponLeft || t == ItemType.Bow || t == ItemType.Torch || t == ItemType.Tool;
-        }
 
         public HitData.DamageTypes GetDamage() { return GetDamage(m_quality, 0); }
         /// <summary>Base damage plus the per-level growth for each quality above 1.</summary>

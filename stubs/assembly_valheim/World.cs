@@ -70,7 +70,6 @@ public class ZNetScene : MonoBehaviour
         instance = this;
         foreach (GameObject prefab in m_prefabs) if (prefab) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
-    public GameObject GetPrefab(string name) { return m_namedPrefabs.TryGetValue(name.GetStableHashCode(), out GameObject prefab) ? prefab : null; }
     public void Destroy(GameObject go) { UnityEngine.Object.Destroy(go); }
 }
 
@@ -79,18 +78,16 @@ public class ZDO
 {
     readonly Dictionary<int, float> floats = new Dictionary<int, float>();
     readonly Dictionary<int, string> strings = new Dictionary<int, string>();
-    readonly Dictionary<int, byte[]> arrays = new Dictionary<int, byte[]>();
     public bool m_owner = true;
 
     public bool IsOwner() { return m_owner; }
     public float GetFloat(int hash, float defaultValue = 0) { return floats.TryGetValue(hash, out float v) ? v : defaultValue; }
     public float GetFloat(string name, float defaultValue = 0) { return GetFloat(name.GetStableHashCode(), defaultValue); }
     public string GetString(int hash, string defaultValue = "") { return strings.TryGetValue(hash, out string v) ? v : defaultValue; }
-    public byte[] GetByteArray(int hash) { return arrays.TryGetValue(hash, out byte[] v) ? v : null; }
     public void Set(int hash, float value) { floats[hash] = value; }
     public void Set(string name, float value) { Set(name.GetStableHashCode(), value); }
     public void Set(int hash, string value) { strings[hash] = value; }
-    public void Set(int hash, byte[] value) { arrays[hash] = value; }
+    public void Set(int hash, byte[] value) { }
 }
 
 public static class ZDOVars
