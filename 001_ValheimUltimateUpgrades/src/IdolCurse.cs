@@ -97,7 +97,7 @@ namespace ValheimUltimateUpgrades
         {
             message = "";
             if (!player || !ReadApplied(target, family, out int tier) || !player.GetInventory().ContainsItem(target)) return false;
-            ItemDrop.ItemData idol = player.GetInventory().GetAllItems().FirstOrDefault(x => ProtectionIdols.Prefab(x) == Id(tier) && x.m_stack > 0);
+            ItemDrop.ItemData idol = ProtectionIdols.Carried(player.GetInventory(), Id(tier));
             if (idol == null || !player.GetInventory().RemoveItem(idol, 1)) { message = L10n.Text("Not enough idols (Недостаточно идолов)"); return false; }
             target.m_customData.Remove(family); target.m_customData.Remove(Key(family));
             message = Name() + " — " + L10n.Text(ProtectionRules.Names[tier]);

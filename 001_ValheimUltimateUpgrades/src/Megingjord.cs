@@ -161,7 +161,7 @@ internal static partial class Megingjord
     {
         if (!Enabled || !IsBelt(item) || !Station(player) || !player.GetInventory().ContainsItem(item)) return false;
         string trophy = Trophy(item.m_quality + 1);
-        ItemDrop.ItemData paid = trophy == null ? null : player.GetInventory().GetAllItems().FirstOrDefault(x => ProtectionIdols.Prefab(x) == trophy && x.m_stack > 0);
+        ItemDrop.ItemData paid = ProtectionIdols.Carried(player.GetInventory(), trophy);
         if (paid == null || !player.GetInventory().RemoveItem(paid, 1)) return false;
         item.m_quality++;
         return true;

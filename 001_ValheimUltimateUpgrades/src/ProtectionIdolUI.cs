@@ -1115,7 +1115,7 @@ public partial class ProtectionIdolUI : MonoBehaviour
       if (!confirm) { confirm = true; message = ""; RenderDetails(); return; }
       confirm = false;
       Player player = Player.m_localPlayer; string key = battle ? BattleIdols.Key : ProtectionRules.Key;
-      ItemDrop.ItemData idol = player.GetInventory().GetAllItems().FirstOrDefault(x => ProtectionIdols.Prefab(x) == CurrentIdol(tier) && x.m_stack > 0);
+      ItemDrop.ItemData idol = ProtectionIdols.Carried(player.GetInventory(), CurrentIdol(tier));
       if (ProtectionIdols.Busy()) message = "Please wait (Подождите)";
       else if (selected == null || !player.GetInventory().ContainsItem(selected)) message = "Item or selection is no longer valid. (Предмет или выбор больше не подходит.)";
       else if (selected.m_quality < 4) message = "Requires quality 4 (Нужен уровень 4)";

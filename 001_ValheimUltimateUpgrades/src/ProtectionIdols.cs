@@ -136,6 +136,10 @@ namespace ValheimUltimateUpgrades
         { if (key != ProtectionRules.Key && key != "local.valheim.ultimateupgrades.battle.v1") return true; if (item == null) return true; if (item.m_customData != null && item.m_customData.ContainsKey(key)) return true; return !Weapon(item) && AnyBound(item); }
         internal static bool AnyBound(ItemDrop.ItemData item) => Bound(item) || BattleIdols.Bound(item);
         internal static string Prefab(ItemDrop.ItemData item) => item == null || !item.m_dropPrefab ? "" : item.m_dropPrefab.name;
+        /// <summary>
+        /// The first carried stack of the prefab, or null. Example: Carried(inventory, "TrophyEikthyr").
+        /// </summary>
+        internal static ItemDrop.ItemData Carried(Inventory inventory, string prefab) => inventory.GetAllItems().FirstOrDefault(x => Prefab(x) == prefab && x.m_stack > 0);
 
         internal static bool AtForge()
         {
