@@ -170,7 +170,9 @@ namespace ValheimUltimateUpgrades
             { "MaxQuality", "Максимальное качество" },
             { "WeaponDamagePerLevelMultiplier", "Множитель прироста урона оружия" },
             { "StartingDurabilityPercent", "Начальная прочность, %" },
-            { "ArmorPerLevelMultiplier", "Множитель прироста брони" }
+            { "ArmorPerLevelMultiplier", "Множитель прироста брони" },
+            { "Single-use keys", "Одноразовые ключи" },
+            { "Special weapon block armor growth per upgrade %", "Прирост сопротивления урону — луки, арбалеты, кирки, посохи и без оружия, %" }
         };
     }
 }

@@ -28,6 +28,7 @@ namespace Tests
         public void SettingsShowInTheGamesLanguage()
         {
             object level = Setting("General", "MaximumItemLevel"), forge = Setting("Station: Forge (Кузница)", "Maximum station level (Максимальный уровень станции)");
+            object keys = Setting("General", "Single-use keys"), special = Setting("Growth", "Special weapon block armor growth per upgrade %");
             Assert.StartsWith("Maximum equipment quality, from 1 to 50.", Shown(level, "Description"));
             Assert.DoesNotContain("Максимальное качество", Shown(level, "Description"));
             using (Game.Language("Russian"))
@@ -35,8 +36,15 @@ namespace Tests
                 Assert.Equal("Максимальный уровень предмета", Shown(level, "DispName"));
                 Assert.Equal("Станция: Кузница", Shown(forge, "Category"));
                 Assert.StartsWith("Максимальное качество снаряжения: от 1 до 50.", Shown(level, "Description"));
+                Assert.Equal("Одноразовые ключи", Shown(keys, "DispName"));
+                Assert.Equal("Прирост сопротивления урону — луки, арбалеты, кирки, посохи и без оружия, %", Shown(special, "DispName"));
             }
-            using (Game.Language("Ukrainian")) Assert.Equal("Станція: Кузня", Shown(forge, "Section"));
+            using (Game.Language("Ukrainian"))
+            {
+                Assert.Equal("Станція: Кузня", Shown(forge, "Section"));
+                Assert.Equal("Одноразові ключі", Shown(keys, "DispName"));
+                Assert.Equal("Приріст опору шкоді — луки, арбалети, кайла, посохи та без зброї, %", Shown(special, "DispName"));
+            }
         }
 
         [Fact]
