@@ -317,8 +317,10 @@ namespace ValheimUltimateUpgrades
             {
                 if (!Active) { return; }
                 // Only worn armour adds here. Weapons and shields contribute only through the
-                // block path.
-                foreach (ItemDrop.ItemData item in __instance.GetInventory().GetEquippedItems()) if (Armor(item)) { __0.Apply(Added(item)); }
+                // block path. On the local player's hits that ResistanceCompatibility takes over, a
+                // curse counts in its ApplyCurse instead, so it is left out here.
+                bool bridged = StationLimits.Active && __instance == Player.m_localPlayer && ResistanceCompatibility.UsesPointSystem();
+                foreach (ItemDrop.ItemData item in __instance.GetInventory().GetEquippedItems()) if (Armor(item) && !(bridged && IdolCurse.Has(item, ProtectionRules.Key))) { __0.Apply(Added(item)); }
             }
         }
 

@@ -113,9 +113,10 @@ internal static class SalvageTracking {
     /// </summary>
     static void Paid(object[] __args,bool __result){ if(current==null || current.Store!=null) return; if(__result) current.Spent.Add((string)__args[3],(int)__args[4]); }
     /// <summary>
-    /// Each payment row is read as a tuple: Item1 is the item id and Item2 is the count.
+    /// Each payment row is read as a tuple: Item1 is the item id and Item2 is the count. Skipped
+    /// while a store is being tracked, as Paid is.
     /// </summary>
-    static void PaidDust(object[] __args,bool __result){ if(current==null || !__result) return; foreach(object row in (System.Collections.IEnumerable)__args[2]) current.Spent.Add((string)row.GetType().GetField("Item1").GetValue(row),(int)row.GetType().GetField("Item2").GetValue(row)); }
+    static void PaidDust(object[] __args,bool __result){ if(current==null || current.Store!=null || !__result) return; foreach(object row in (System.Collections.IEnumerable)__args[2]) current.Spent.Add((string)row.GetType().GetField("Item1").GetValue(row),(int)row.GetType().GetField("Item2").GetValue(row)); }
     /// <summary>
     /// A successful rune operation charges exactly one of the rune passed to Begin.
     /// </summary>

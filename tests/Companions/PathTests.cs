@@ -36,12 +36,31 @@ namespace Tests
             Call("VanillaResists", "Mitigate", Game.Player, hit, mods, 1f);
             Assert.Equal(100f, hit.m_damage.m_fire);
             MethodBase resistance = AccessTools.Method(typeof(HitData), "ApplyResistance");
-            var two = Chainloader.PluginInfos["local.vuu.resistancepriority"].Instance;
+            var two = Chainloader.ManagerObject.GetComponent(Chainloader.PluginInfos["local.vuu.resistancepriority"].Instance.GetType());
             UnityEngine.Object.DestroyImmediate(two);
             Assert.Contains(Harmony.GetPatchInfo(resistance).Prefixes, p => p.owner == "treextr.pathofvalheiman");
             Assert.True((bool)Call("VanillaResists", "Marks", hit));
             Chainloader.ManagerObject.AddComponent(two.GetType());
             Assert.DoesNotContain(Harmony.GetPatchInfo(resistance).Prefixes, p => p.owner == "treextr.pathofvalheiman");
+        }
+
+        [Fact]
+        public void ACurseCountsOnceOnHitsTheBridgeTakesOverAndTheTotalsAgree()
+        {
+            ItemDrop.ItemData chest = Game.Give("ArmorIronChest", 4);
+            chest.m_customData["local.valheim.ultimateupgrades.protection.v1"] = "3|1|Fire,Frost";
+            chest.m_customData["local.valheim.ultimateupgrades.curse.protection.v1"] = "1";
+            Game.Player.EquipItem(chest);
+            // Plugin 002 unloaded (the live copy: other tests load it again), so the bridge is on.
+            Type two = Chainloader.PluginInfos["local.vuu.resistancepriority"].Instance.GetType();
+            UnityEngine.Object.DestroyImmediate(Chainloader.ManagerObject.GetComponent(two));
+            try
+            {
+                Game.Player.Damage(new HitData { m_damage = new HitData.DamageTypes { m_fire = 20 } });
+                Assert.Equal(960f, Game.Player.m_health, 3);
+                Assert.Contains("Fire</color>: <color=#73E560>-100%</color>", ItemDrop.ItemData.GetTooltip(Game.Give("ArmorWolfChest", 4), 4, false, 0));
+            }
+            finally { Chainloader.ManagerObject.AddComponent(two); }
         }
 
         [Fact]
@@ -129,6 +148,13 @@ namespace Tests
             Game.Player.GetInventory().AddItem(dust, 5);
             Assert.True((bool)Call("RunicCraft.Enchants", "Apply", Game.Player, axe, 0));
             Assert.Contains(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("PT_AzuriteDust")) + ":3", axe.m_customData["local.valheim.ultimateupgrades.investment.v1"]);
+            Container anvil = new GameObject("Anvil").AddComponent<Container>();
+            ItemDrop.ItemData worked = anvil.GetInventory().AddItem(World.Item("AxeBronze"), 1);
+            var store = (IDictionary)Tree("RunicCraft.Anvil+Store").GetField("Contents").GetValue(anvil.gameObject.AddComponent(Tree("RunicCraft.Anvil+Store")));
+            store["PT_AzuriteDust"] = 5;
+            Call("RunicCraft.Craft", "Commit", Game.Player, anvil);
+            Assert.Equal(2, store["PT_AzuriteDust"]);
+            Assert.EndsWith(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("PT_AzuriteDust")) + ":3", worked.m_customData["local.valheim.ultimateupgrades.investment.v1"]);
         }
     }
 }
