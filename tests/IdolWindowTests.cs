@@ -78,6 +78,37 @@ namespace Tests
         }
 
         [Fact]
+        public void DispellingIdolCraftedAtTheTiersStationLiftsACurse()
+        {
+            ItemDrop.ItemData chest = Game.Give("ArmorIronChest", 4);
+            chest.m_customData[Protection] = "3|1|Fire,Frost"; chest.m_customData["local.valheim.ultimateupgrades.curse.protection.v1"] = "1";
+            Give("Copper", 20); Give("WolfHide", 3);
+            Game.AtStation("forge");
+            InventoryGui gui = InventoryGui.instance;
+            gui.m_craftRecipe = gui.m_availableRecipes.Single(r => r.m_item.name == "VUU_DispellingIdol_1");
+            gui.OnCraftPressed();
+            Game.Frames(101);
+            Assert.Equal(1, Stock("VUU_DispellingIdol_1"));
+            Assert.Equal(0, Game.Player.GetInventory().CountItems("$item_copper"));
+            Game.Press(KeyCode.F8);
+            Game.Click("$item_armorironchest");
+            Game.Click("Dispelling Idol — Ледяная");
+            Assert.False(chest.m_customData.ContainsKey(Protection) || chest.m_customData.ContainsKey("local.valheim.ultimateupgrades.curse.protection.v1"));
+            Assert.Equal(0, Stock("VUU_DispellingIdol_1"));
+        }
+
+        [Fact]
+        public void TierFiveAsksForTheForgeItsCheckWants()
+        {
+            Game.Give("SwordIron", 4);
+            Game.AtStation("forge", 4);
+            Game.Press(KeyCode.F8);
+            Game.Click("$item_swordiron");
+            Game.Click("Духовная ×0");
+            Assert.Contains("Requires: Forge · Level 4 · Духовная", Game.Texts());
+        }
+
+        [Fact]
         public void BoundOrLowQualityItemsAreRefusedWithoutConsumingTheIdol()
         {
             ItemDrop.ItemData sword = Game.Give("SwordIron", 4);

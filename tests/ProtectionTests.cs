@@ -32,6 +32,10 @@ namespace Tests
             Assert.Equal(HitData.DamageModifier.VeryResistant, Game.Player.GetDamageModifiers().GetModifier(HitData.DamageType.Fire));
             Assert.Equal(25f, FireHit(100));
             Game.ClearPlayer();
+            Game.Player.EquipItem(Stamped("HelmetBronze", "2|0|Fire,Frost"));
+            Assert.Equal(5f, FireHit(20));
+            Assert.Equal(HitData.DamageModifier.VeryResistant, Game.Player.GetDamageModifiers().GetModifier(HitData.DamageType.Frost));
+            Game.ClearPlayer();
             ItemDrop.ItemData shield = Stamped("ShieldWood", "3|1|Fire,Frost");
             shield.m_quality = 1;
             Game.Player.EquipItem(shield);

@@ -188,16 +188,33 @@ static class IdolChance
         // The clone is cached per id and rebuilt if Unity has destroyed it.
         if (!crafted.TryGetValue(id, out var prefab) || !prefab)
         {
-            // The clones sit under an inactive root, so their components stay dormant. The root
-            // survives scene loads.
-            if (!root) { root = new GameObject("VUU crafted idol prefabs"); root.SetActive(false); UnityEngine.Object.DontDestroyOnLoad(root); }
-            prefab = UnityEngine.Object.Instantiate(original, root.transform, false); prefab.name = id;
-            var item = prefab.GetComponent<ItemDrop>(); var source = original.GetComponent<ItemDrop>(); item.m_itemData = source.m_itemData.Clone();
-            // Shared data is shallow-copied so that the renamed name and the changed chances stay
-            // off the original prefab. m_dropPrefab points at the clone so drops spawn the
-            // variant.
-            item.m_itemData.m_shared = (ItemDrop.ItemData.SharedData)typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(source.m_itemData.m_shared, null); item.m_itemData.m_shared.m_name += " — $vuu_fallenblood"; item.m_itemData.m_shared.m_upgradeChance = 1; item.m_itemData.m_shared.m_breakChance = 0; item.m_itemData.m_dropPrefab = prefab; crafted[id] = prefab;
+            prefab = Copy(original, ref root, "VUU crafted idol prefabs", id);
+            var item = prefab.GetComponent<ItemDrop>(); item.m_itemData.m_shared.m_name += " — $vuu_fallenblood"; item.m_itemData.m_shared.m_upgradeChance = 1; item.m_itemData.m_shared.m_breakChance = 0; crafted[id] = prefab;
         }
+        return Add(prefab);
+    }
+    /// <summary>
+    /// A copy of the idol prefab named id, under root (made on first use), with its own item data,
+    /// for a variant of that idol.
+    /// </summary>
+    internal static GameObject Copy(GameObject original, ref GameObject root, string rootName, string id)
+    {
+        // The clones sit under an inactive root, so their components stay dormant. The root
+        // survives scene loads.
+        if (!root) { root = new GameObject(rootName); root.SetActive(false); UnityEngine.Object.DontDestroyOnLoad(root); }
+        var prefab = UnityEngine.Object.Instantiate(original, root.transform, false); prefab.name = id;
+        var item = prefab.GetComponent<ItemDrop>(); var source = original.GetComponent<ItemDrop>(); item.m_itemData = source.m_itemData.Clone();
+        // Shared data is shallow-copied so that the renamed name and the changed chances stay
+        // off the original prefab. m_dropPrefab points at the clone so drops spawn the
+        // variant.
+        item.m_itemData.m_shared = (ItemDrop.ItemData.SharedData)typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(source.m_itemData.m_shared, null); item.m_itemData.m_dropPrefab = prefab;
+        return prefab;
+    }
+    /// <summary>
+    /// Puts a made prefab into the database and the scene, where the game finds items by name.
+    /// </summary>
+    internal static GameObject Add(GameObject prefab)
+    {
         var db = ObjectDB.instance;
         // UpdateRegisters runs only when the prefab is newly added.
         if (!db.m_items.Contains(prefab)) { db.m_items.Add(prefab); AccessTools.Method(typeof(ObjectDB), "UpdateRegisters").Invoke(db, null); }
@@ -208,7 +225,7 @@ static class IdolChance
             var named = (Dictionary<int, GameObject>)AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs").GetValue(scene);
             // The prefab is keyed by the stable hash of its name, so lookups of the variant by
             // name resolve to the clone.
-            named[id.GetStableHashCode()] = prefab;
+            named[prefab.name.GetStableHashCode()] = prefab;
         }
         return prefab;
     }

@@ -103,6 +103,20 @@ namespace ValheimUltimateUpgrades
             message = Name() + " — " + L10n.Text(ProtectionRules.Names[tier]);
             return true;
         }
+        /// <summary>
+        /// The tier's dispelling idol: a copy of its protection idol named Id(tier) ("$vuu_dispel_"
+        /// + tier), kept in prefabs and put into the database and the scene as the blood variants
+        /// are. Repeatable: a second call finds it in place.
+        /// </summary>
+        internal static GameObject Register(GameObject idol, int tier)
+        {
+            if (!prefabs.TryGetValue(tier, out GameObject prefab) || !prefab)
+            {
+                prefab = IdolChance.Copy(idol, ref root, "VUU dispelling idol prefabs", Id(tier));
+                ItemDrop.ItemData.SharedData shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared; shared.m_name = "$vuu_dispel_" + tier; shared.m_description = "$vuu_dispel_desc"; prefabs[tier] = prefab;
+            }
+            return IdolChance.Add(prefab);
+        }
         internal static void Words()
         {
             if (Localization.instance == null) return;

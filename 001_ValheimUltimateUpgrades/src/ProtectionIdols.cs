@@ -105,7 +105,7 @@ namespace ValheimUltimateUpgrades
         /// </summary>
         internal static bool SupportedStation(CraftingStation station) => station && ((station.name ?? "").Replace("(Clone)", "").Trim() == "piece_workbench" || (station.name ?? "").Replace("(Clone)", "").Trim() == "forge" || (station.name ?? "").Replace("(Clone)", "").Trim() == "blackforge" || IdolFusion.Station(station));
 
-        internal static string StationRequirement(int tier) => tier < 0 || tier >= 8 ? "Invalid idol (Неизвестный идол)" : (tier == 0 ? "Workbench (Верстак)" : tier < 5 ? "Forge (Кузница)" : "Black forge (Чёрная кузница)") + " · Level (Уровень) " + ProtectionRules.Levels[tier];
+        internal static string StationRequirement(int tier) => tier < 0 || tier >= 8 ? "Invalid idol (Неизвестный идол)" : (ProtectionRules.Stations[tier] == "piece_workbench" ? "Workbench (Верстак)" : ProtectionRules.Stations[tier] == "forge" ? "Forge (Кузница)" : "Black forge (Чёрная кузница)") + " · Level (Уровень) " + ProtectionRules.Levels[tier];
         internal static bool CanUseIdol(CraftingStation station, int tier)
         {
             if (!station || tier < 0 || tier >= 8) { return false; }
@@ -177,16 +177,18 @@ namespace ValheimUltimateUpgrades
             return true;
         }
         /// <summary>
-        /// What the protection stamp adds: each chosen type at its slot's modifier, or the curse's
-        /// weaknesses on a cursed item. Empty while inactive, unbound or unreadable. Example:
-        /// "3|1|Fire,Frost" gives Fire and Frost at tier 1's two slot modifiers.
+        /// What the protection stamp adds: each chosen type at the modifier its slot's degree names
+        /// (as Degree and IdolCurse.Weakness read it: 1 Resistant, 7 SlightlyResistant, any other
+        /// VeryResistant), or the curse's weaknesses on a cursed item. Empty while inactive,
+        /// unbound or unreadable. Example: "3|1|Fire,Frost" gives Fire and Frost VeryResistant, as
+        /// does "2|0|Fire,Frost" (degrees 3 and 2).
         /// </summary>
         internal static List<HitData.DamageModPair> Added(ItemDrop.ItemData item)
         {
             if (!Active || !Bound(item)) { return new List<HitData.DamageModPair>(); }
             if (IdolCurse.Has(item, ProtectionRules.Key)) { return IdolCurse.Mods(item); }
             if (!ProtectionRules.Decode(item.m_customData[ProtectionRules.Key], out int tier, out int[] choices, out int[] degrees)) { return new List<HitData.DamageModPair>(); }
-            return choices.Select((type, slot) => new HitData.DamageModPair { m_type = (HitData.DamageType)Enum.Parse(typeof(HitData.DamageType), ProtectionRules.Types[type]), m_modifier = (HitData.DamageModifier)degrees[slot] }).ToList();
+            return choices.Select((type, slot) => new HitData.DamageModPair { m_type = (HitData.DamageType)Enum.Parse(typeof(HitData.DamageType), ProtectionRules.Types[type]), m_modifier = degrees[slot] == 1 || degrees[slot] == 7 ? (HitData.DamageModifier)degrees[slot] : HitData.DamageModifier.VeryResistant }).ToList();
         }
         /// <summary>
         /// The item's own modifier for the type with its stamp applied, Normal when it gives none.
@@ -236,8 +238,9 @@ namespace ValheimUltimateUpgrades
         }
         /// <summary>
         /// Gives every idol prefab in the database its chances and its Blood of the Fallen variant,
-        /// and a recipe at its tier's station and level from the tier's materials. A recipe waits
-        /// until the station prefab is known. Repeatable: a second run finds everything in place.
+        /// a protection idol its dispelling idol, and each of them a recipe at its tier's station
+        /// and level from the tier's materials. A recipe waits until the station prefab is known.
+        /// Repeatable: a second run finds everything in place.
         /// </summary>
         internal static void Recipes()
         {
@@ -246,17 +249,20 @@ namespace ValheimUltimateUpgrades
             foreach (bool battle in new[] { false, true })
                 for (int tier = 0; tier < 8; tier++)
                 {
-                    GameObject prefab = db.GetItemPrefab(IdolFusion.BaseId(tier, battle));
-                    if (!prefab) { continue; }
-                    IdolChance.Register(prefab);
-                    ItemDrop item = prefab.GetComponent<ItemDrop>();
-                    CraftingStation station = ZNetScene.instance ? ZNetScene.instance.m_prefabs.Where(x => x).Select(x => x.GetComponent<CraftingStation>()).FirstOrDefault(x => x && x.name == ProtectionRules.Stations[tier]) : null;
-                    if (!station || db.m_recipes.Any(x => x && x.m_item == item)) { continue; }
-                    var recipe = ScriptableObject.CreateInstance<Recipe>();
-                    recipe.name = "VUU_Recipe_" + prefab.name; recipe.m_item = item; recipe.m_craftingStation = station; recipe.m_minStationLevel = ProtectionRules.Levels[tier];
-                    string[] materials = ProtectionRules.Materials[tier];
-                    recipe.m_resources = Enumerable.Range(0, materials.Length / 2).Where(i => db.GetItemPrefab(materials[i * 2])).Select(i => new Piece.Requirement { m_resItem = db.GetItemPrefab(materials[i * 2]).GetComponent<ItemDrop>(), m_amount = int.Parse(materials[i * 2 + 1]), m_amountPerLevel = 0 }).ToArray();
-                    db.m_recipes.Add(recipe);
+                    GameObject idol = db.GetItemPrefab(IdolFusion.BaseId(tier, battle));
+                    if (!idol) { continue; }
+                    IdolChance.Register(idol);
+                    foreach (GameObject prefab in battle ? new[] { idol } : new[] { idol, IdolCurse.Register(idol, tier) })
+                    {
+                        ItemDrop item = prefab.GetComponent<ItemDrop>();
+                        CraftingStation station = ZNetScene.instance ? ZNetScene.instance.m_prefabs.Where(x => x).Select(x => x.GetComponent<CraftingStation>()).FirstOrDefault(x => x && x.name == ProtectionRules.Stations[tier]) : null;
+                        if (!station || db.m_recipes.Any(x => x && x.m_item == item)) { continue; }
+                        var recipe = ScriptableObject.CreateInstance<Recipe>();
+                        recipe.name = "VUU_Recipe_" + prefab.name; recipe.m_item = item; recipe.m_craftingStation = station; recipe.m_minStationLevel = ProtectionRules.Levels[tier];
+                        string[] materials = ProtectionRules.Materials[tier];
+                        recipe.m_resources = Enumerable.Range(0, materials.Length / 2).Where(i => db.GetItemPrefab(materials[i * 2])).Select(i => new Piece.Requirement { m_resItem = db.GetItemPrefab(materials[i * 2]).GetComponent<ItemDrop>(), m_amount = int.Parse(materials[i * 2 + 1]), m_amountPerLevel = 0 }).ToArray();
+                        db.m_recipes.Add(recipe);
+                    }
                 }
         }
         internal sealed class UpgradeState
