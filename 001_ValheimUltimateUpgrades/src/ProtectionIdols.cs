@@ -252,10 +252,10 @@ namespace ValheimUltimateUpgrades
                     GameObject idol = db.GetItemPrefab(IdolFusion.BaseId(tier, battle));
                     if (!idol) { continue; }
                     IdolChance.Register(idol);
+                    CraftingStation station = ZNetScene.instance ? ZNetScene.instance.m_prefabs.Where(x => x).Select(x => x.GetComponent<CraftingStation>()).FirstOrDefault(x => x && x.name == ProtectionRules.Stations[tier]) : null;
                     foreach (GameObject prefab in battle ? new[] { idol } : new[] { idol, IdolCurse.Register(idol, tier) })
                     {
                         ItemDrop item = prefab.GetComponent<ItemDrop>();
-                        CraftingStation station = ZNetScene.instance ? ZNetScene.instance.m_prefabs.Where(x => x).Select(x => x.GetComponent<CraftingStation>()).FirstOrDefault(x => x && x.name == ProtectionRules.Stations[tier]) : null;
                         if (!station || db.m_recipes.Any(x => x && x.m_item == item)) { continue; }
                         var recipe = ScriptableObject.CreateInstance<Recipe>();
                         recipe.name = "VUU_Recipe_" + prefab.name; recipe.m_item = item; recipe.m_craftingStation = station; recipe.m_minStationLevel = ProtectionRules.Levels[tier];
