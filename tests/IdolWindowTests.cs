@@ -85,7 +85,8 @@ namespace Tests
             Give("Copper", 20); Give("WolfHide", 3);
             Game.AtStation("forge");
             InventoryGui gui = InventoryGui.instance;
-            gui.m_craftRecipe = gui.m_availableRecipes.Single(r => r.m_item.name == "VUU_DispellingIdol_1");
+            // Chosen on the craft tab, as a new item: no item to upgrade is left selected.
+            gui.m_craftRecipe = gui.m_availableRecipes.Single(r => r.m_item.name == "VUU_DispellingIdol_1"); gui.m_craftUpgradeItem = null;
             gui.OnCraftPressed();
             Game.Frames(101);
             Assert.Equal(1, Stock("VUU_DispellingIdol_1"));
