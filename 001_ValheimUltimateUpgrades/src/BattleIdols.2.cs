@@ -15,9 +15,7 @@ namespace ValheimUltimateUpgrades
         /// </summary>
         internal const string Key = "local.valheim.ultimateupgrades.battle.v1";
         /// <summary>
-        /// Amounts are indexed by tier, not by effect, while Valid accepts tiers up to 7. Only six
-        /// entries exist, so a decoded tier of 6 or 7 would index past the end when a bonus is
-        /// added.
+        /// Amounts run parallel to Effects and are indexed by effect, e.g. 200 for blunt.
         /// </summary>
         internal static readonly int[] Amounts = { 20, 200, 500, 20, 30, 30 };
         /// <summary>
@@ -85,7 +83,7 @@ namespace ValheimUltimateUpgrades
                 // Non-armor gear counts only while it is held in either hand.
                 if (!ProtectionIdols.Armor(item) && !ReferenceEquals(item, left) && !ReferenceEquals(item, right)) continue;
                 if (!Decode(item.m_customData[Key], out tier, out effect)) continue;
-                values[effect] += Amounts[tier];
+                values[effect] += Amounts[effect];
             }
             return values;
         }
@@ -195,7 +193,7 @@ namespace ValheimUltimateUpgrades
                 && (ProtectionIdols.Armor(item) || ReferenceEquals(Left.GetValue(player), item) || ReferenceEquals(Right.GetValue(player), item));
             int tier;
             int effect;
-            if (!equipped && Bound(item) && Decode(item.m_customData[Key], out tier, out effect)) values[effect] += Amounts[tier];
+            if (!equipped && Bound(item) && Decode(item.m_customData[Key], out tier, out effect)) values[effect] += Amounts[effect];
             return values;
         }
         internal static string DamageRow(string text, string token, float total, float added)
@@ -246,7 +244,7 @@ namespace ValheimUltimateUpgrades
             if (!Decode(item.m_customData[Key], out tier, out effect)) return "\nBattle mark unreadable (Метка сражения не прочитана)";
             // Only the first four effects (the damage and block ones) are percentages; the magic
             // effects show as flat levels.
-            return "\n\n<color=orange>Battle idol (Идол сражения)</color>\n" + Tokens[effect] + ": <color=orange>+" + Amounts[tier] + (effect < 4 ? "%" : "") + "</color>" + "\nWhile equipped (Пока экипировано)";
+            return "\n\n<color=orange>Battle idol (Идол сражения)</color>\n" + Tokens[effect] + ": <color=orange>+" + Amounts[effect] + (effect < 4 ? "%" : "") + "</color>" + "\nWhile equipped (Пока экипировано)";
         }
     }
 }

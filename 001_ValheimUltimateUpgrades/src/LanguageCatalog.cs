@@ -95,7 +95,7 @@ namespace ValheimUltimateUpgrades
             new string[] { " battle (сражение).\n", " battle.\n", " сражение.\n" },
             new string[] { "Quality (Качество): ", "Quality: ", "Качество: " },
             new string[] { "Resistant (Обычное)", "Resistant", "Обычное" },
-            new string[] { " · Level (Уровень) ", " · Level ", " Уровень " },
+            new string[] { " · Level (Уровень) ", " · Level ", " · Уровень " },
             new string[] { "Slash (Рассекающий)", "Slash", "Рассекающий" },
             new string[] { "Workbench (Верстак)", "Workbench", "Верстак" },
             new string[] { "Quality (Качество) ", "Quality ", "Качество " },

@@ -76,9 +76,10 @@ namespace ValheimUltimateUpgrades
             string[] p = text.Split('|');
             if (p.Length != 3 || (p[0] != "1" && p[0] != "2") || !int.TryParse(p[1], out tier) || tier < 0 || tier >= 8) return false;
             choices = p[2].Split(',').Select(x => Array.IndexOf(Types, x)).ToArray();
-            // The leading version number picks the layout, so both "1" and "2" strings decode.
+            // The leading version number picks the layout, so both "1" and "2" strings decode. An
+            // eight-slot version 1 layout names all six types, so its last two slots repeat types.
             int[] expected = p[0] == "1" ? LegacySlots[tier] : Slots[tier];
-            if (choices.Length != expected.Length || choices.Any(x => x < 0) || choices.Distinct().Count() != choices.Length) return false;
+            if (choices.Length != expected.Length || choices.Any(x => x < 0) || choices.Distinct().Count() != Math.Min(choices.Length, Types.Length)) return false;
             // Degrees are the tier's slot layout, copied so callers cannot change the shared
             // arrays.
             degrees = (int[])expected.Clone(); return true;

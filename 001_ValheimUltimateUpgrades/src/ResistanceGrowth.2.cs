@@ -36,11 +36,11 @@ namespace ValheimUltimateUpgrades
         internal static float Compute(float block, float force, float forceStep, float currentStep, float multiplier, float fallback)
         {
             if (!Finite(block) || !Finite(force) || !Finite(forceStep) || !Finite(currentStep) || !Finite(multiplier) || !Finite(fallback)) return currentStep;
-            if (block <= 0 || force <= 0 || multiplier <= 0) return currentStep;
+            if (block <= 0 || multiplier <= 0) return currentStep;
             float pct = Math.Max(0f, fallback) / 100f;
             // With no existing block step, growth follows the deflection ratio when that is
             // larger: force 40, step 10 gives at least 25%.
-            if (currentStep <= 0 && forceStep > 0) pct = Math.Max(pct, forceStep / force);
+            if (currentStep <= 0 && force > 0 && forceStep > 0) pct = Math.Max(pct, forceStep / force);
             // e.g. block 20, pct 0.10, multiplier 2 gives 4 per level.
             float growth = block * pct * multiplier;
             if (!Finite(growth) || growth <= 0) return currentStep;
