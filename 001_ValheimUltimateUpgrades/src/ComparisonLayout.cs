@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using HarmonyX=HarmonyLib.Harmony;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
@@ -20,7 +19,7 @@ namespace ValheimUltimateUpgrades
    installed=true;
    MethodInfo build=AccessTools.Method(t,"BuildCompare"),parse=AccessTools.Method(c,"Parse");
    if(build==null||parse==null)return;
-   HarmonyX h=new HarmonyX("local.valheim.ultimateupgrades.comparison");
+   Harmony h=new Harmony("local.valheim.ultimateupgrades.comparison");
    Type tips=OptionalTypes.Find("SeneaL-UI","SeneaLUI.Inv.Tips");
    MethodInfo sections=tips==null?null:AccessTools.Method(tips,"Sections");
    MethodInfo forItem=tips==null?null:AccessTools.Method(tips,"ForItem");
@@ -29,7 +28,6 @@ namespace ValheimUltimateUpgrades
    if(sections!=null)h.Patch(sections,new HarmonyMethod(typeof(ComparisonLayout),"GroupTotals"));
    h.Patch(build,postfix:new HarmonyMethod(typeof(ComparisonLayout),"Reflow"));
    h.Patch(parse,postfix:new HarmonyMethod(typeof(ComparisonLayout),"Parsed"));
-   installed=true;
   }
   static void FinalTotals(object __result)
   {
