@@ -14,7 +14,7 @@ namespace ValheimUltimateUpgrades
         private static readonly Dictionary<int, GameObject> prefabs = new Dictionary<int, GameObject>();
         private static readonly System.Reflection.FieldInfo Left = AccessTools.Field(typeof(Humanoid), "m_leftItem");
         private static readonly System.Reflection.FieldInfo Right = AccessTools.Field(typeof(Humanoid), "m_rightItem");
-        internal static string Key(string family) { return family == "local.valheim.ultimateupgrades.battle.v1" ? Battle : Protection; }
+        internal static string Key(string family) { return family == BattleIdols.Key ? Battle : Protection; }
         /// <summary>
         /// Only the presence of the curse key matters; its value is not read.
         /// </summary>
@@ -34,9 +34,9 @@ namespace ValheimUltimateUpgrades
             string value;
             // Only the two family keys are accepted. The decoded value lives under the family key
             // itself, separately from the curse marker.
-            if (item == null || item.m_customData == null || (family != "local.valheim.ultimateupgrades.battle.v1" && family != "local.valheim.ultimateupgrades.protection.v1") || !item.m_customData.TryGetValue(family, out value)) return false;
+            if (item == null || item.m_customData == null || (family != BattleIdols.Key && family != ProtectionRules.Key) || !item.m_customData.TryGetValue(family, out value)) return false;
             int percent;
-            return family == "local.valheim.ultimateupgrades.battle.v1" ? BattleIdols.Decode(value, out tier, out percent) : ProtectionRules.Decode(value, out tier, out int[] types);
+            return family == BattleIdols.Key ? BattleIdols.Decode(value, out tier, out percent) : ProtectionRules.Decode(value, out tier, out int[] types);
         }
         internal static int Weakness(int resistance)
         {
@@ -47,7 +47,7 @@ namespace ValheimUltimateUpgrades
         {
             var result = new List<HitData.DamageModPair>();
             string value;
-            if (!ProtectionIdols.Active || !Has(item, "local.valheim.ultimateupgrades.protection.v1") || !item.m_customData.TryGetValue("local.valheim.ultimateupgrades.protection.v1", out value) || !ProtectionRules.Decode(value, out int tier, out int[] first, out int[] second)) return result;
+            if (!ProtectionIdols.Active || !Has(item, ProtectionRules.Key) || !item.m_customData.TryGetValue(ProtectionRules.Key, out value) || !ProtectionRules.Decode(value, out int tier, out int[] first, out int[] second)) return result;
             // Enum.Parse throws if a Types name is not a DamageType. Second is indexed alongside
             // first, so it must be at least as long.
             for (int i = 0; i < first.Length; i++) result.Add(new HitData.DamageModPair { m_type = (HitData.DamageType)Enum.Parse(typeof(HitData.DamageType), ProtectionRules.Types[first[i]]), m_modifier = (HitData.DamageModifier)Weakness(second[i]) });
@@ -73,7 +73,7 @@ namespace ValheimUltimateUpgrades
             if (!Read(item, family, out kind)) return "";
             string body = Title() + " — " + L10n.Text(ProtectionRules.Names[kind]);
             // Token indices below 4 show a percent sign; the rest show a flat amount.
-            if (family == "local.valheim.ultimateupgrades.battle.v1") { int percent; BattleIdols.Decode(item.m_customData[family], out kind, out percent); body += "\n" + BattleIdols.Tokens[percent] + ": -" + BattleIdols.Amounts[kind] + (percent < 4 ? "%" : ""); }
+            if (family == BattleIdols.Key) { int percent; BattleIdols.Decode(item.m_customData[family], out kind, out percent); body += "\n" + BattleIdols.Tokens[percent] + ": -" + BattleIdols.Amounts[kind] + (percent < 4 ? "%" : ""); }
             else body += SE_Stats.GetDamageModifiersTooltipString(Mods(item));
             return body + "\n" + BattleElement.Local("Active while worn or held. Dispel with an idol of the same material.", "Действует, пока предмет надет или в руках. Снимается идолом рассеивания того же материала.", "Діє, поки предмет вдягнений або в руках. Знімається ідолом розсіювання того самого матеріалу.");
         }
@@ -84,7 +84,7 @@ namespace ValheimUltimateUpgrades
             int kind;
             if (!ReadApplied(item, family, out kind)) return "";
             string body = BattleElement.Local("Blessing", "Благословение", "Благословення") + " — " + L10n.Text(ProtectionRules.Names[kind]);
-            if (family == "local.valheim.ultimateupgrades.battle.v1") { int percent; BattleIdols.Decode(item.m_customData[family], out kind, out percent); body += "\n" + BattleIdols.Tokens[percent] + ": +" + BattleIdols.Amounts[kind] + (percent < 4 ? "%" : ""); int element, amount; if (BattleElement.Read(item, out element, out amount)) body += "\n$inventory_" + BattleElement.Types[element] + ": +" + amount; }
+            if (family == BattleIdols.Key) { int percent; BattleIdols.Decode(item.m_customData[family], out kind, out percent); body += "\n" + BattleIdols.Tokens[percent] + ": +" + BattleIdols.Amounts[kind] + (percent < 4 ? "%" : ""); int element, amount; if (BattleElement.Read(item, out element, out amount)) body += "\n$inventory_" + BattleElement.Types[element] + ": +" + amount; }
             else body += SE_Stats.GetDamageModifiersTooltipString(ProtectionIdols.Added(item));
             return body;
         }

@@ -378,7 +378,7 @@ public partial class ProtectionIdolUI : MonoBehaviour
       if (!ProtectionIdols.AtForge()||ProtectionIdols.Busy()) return;
       if (!canvas) Build(); AttachStationButton(); Open = true; confirm = false; fusionHelp = false; message = ""; query = ""; filter = 0;
       List<ItemDrop.ItemData> inv = Player.m_localPlayer.GetInventory().GetAllItems();
-      selected = inv.FirstOrDefault(x => ProtectionIdols.Eligible(x) && x.m_quality >= 4 && !ProtectionIdols.Blocks(x, battle?"local.valheim.ultimateupgrades.battle.v1":"local.valheim.ultimateupgrades.protection.v1"));
+      selected = inv.FirstOrDefault(x => ProtectionIdols.Eligible(x) && x.m_quality >= 4 && !ProtectionIdols.Blocks(x, battle?BattleIdols.Key:ProtectionRules.Key));
       tier = Enumerable.Range(0, 8).FirstOrDefault(x => Count(x) > 0 && ProtectionIdols.CanUseIdol(Player.m_localPlayer.GetCurrentCraftingStation(), x));
       choices = battle ? new[]{0} : Enumerable.Range(0, ProtectionRules.Slots[tier].Length).ToArray();
       Render();

@@ -133,7 +133,7 @@ namespace ValheimUltimateUpgrades
         /// the same key.
         /// </summary>
         internal static bool Blocks(ItemDrop.ItemData item, string key)
-        { if (key != ProtectionRules.Key && key != "local.valheim.ultimateupgrades.battle.v1") return true; if (item == null) return true; if (item.m_customData != null && item.m_customData.ContainsKey(key)) return true; return !Weapon(item) && AnyBound(item); }
+        { if (key != ProtectionRules.Key && key != BattleIdols.Key) return true; if (item == null) return true; if (item.m_customData != null && item.m_customData.ContainsKey(key)) return true; return !Weapon(item) && AnyBound(item); }
         internal static bool AnyBound(ItemDrop.ItemData item) => Bound(item) || BattleIdols.Bound(item);
         internal static string Prefab(ItemDrop.ItemData item) => item == null || !item.m_dropPrefab ? "" : item.m_dropPrefab.name;
         /// <summary>

@@ -75,7 +75,7 @@ internal static class SalvageSystem {
     internal static SalvageLedger Investment(ItemDrop.ItemData item){
         var ledger=new SalvageLedger(); if(item==null || item.m_shared==null) return ledger;
         if(item.m_quality>10000) throw new InvalidOperationException("Invalid quality for refund calculation");
-        string saved; if(item.m_customData.TryGetValue("local.valheim.ultimateupgrades.investment.v1",out saved)){ if(!SalvageLedger.TryDecode(saved,out ledger)) throw new InvalidOperationException("Invalid item investment record"); return ledger; }
+        string saved; if(item.m_customData.TryGetValue(SalvageLedger.Key,out saved)){ if(!SalvageLedger.TryDecode(saved,out ledger)) throw new InvalidOperationException("Invalid item investment record"); return ledger; }
         Recipe recipe=RecipeFor(item);
         if(recipe){ foreach(Piece.Requirement requirement in recipe.m_resources) if(requirement.m_resItem){
                 // Sums the requirement across every quality level up to the item's quality. For

@@ -138,7 +138,7 @@ internal static class SalvageTracking {
         try {
             // The spending is merged onto the ledger captured before the operation, and the result
             // overwrites the item's stored record.
-            if(!success || t.Spent.Paid.Count==0) return; var final=SalvageLedger.Commit(t.Before,true,t.Spent.Paid); t.Item.m_customData["local.valheim.ultimateupgrades.investment.v1"]=final.Encode();
+            if(!success || t.Spent.Paid.Count==0) return; var final=SalvageLedger.Commit(t.Before,true,t.Spent.Paid); t.Item.m_customData[SalvageLedger.Key]=final.Encode();
             if(t.TargetBag!=null) Invoke(identify,"Saved",t.TargetBag);
             // Marks the chest inventory changed through reflection. If this client owns the chest,
             // it writes the serialized inventory to the chest's ZDO so the updated custom data
