@@ -318,12 +318,12 @@ static class ResistanceDegreeRows
             if (label==null||value==null||indent==null) continue;
             // A header row has a label and an empty value. The next row must be the same type and
             // contain "%".
-            string header0=label.GetValue(header) as string; if (string.IsNullOrEmpty(header0) || !string.IsNullOrEmpty(value.GetValue(header) as string)) continue;
-            string text0=(label.GetValue(claim) as string)+" "+(value.GetValue(claim) as string); if (!text0.Contains("%")) continue;
+            string heading=label.GetValue(header) as string; if (string.IsNullOrEmpty(heading) || !string.IsNullOrEmpty(value.GetValue(header) as string)) continue;
+            string claimText=(label.GetValue(claim) as string)+" "+(value.GetValue(claim) as string); if (!claimText.Contains("%")) continue;
             // These lists must match the headings Format produces. A heading for a type not listed
             // here stays ungrouped.
-            bool ours=false; foreach (var degree in new[]{"slightlyresistant","resistant","veryresistant","slightlyweak","weak","veryweak"}) { foreach (var element in new[]{"blunt","slash","pierce","fire","frost","lightning","poison","spirit"}) if (header0==Localization.instance.Localize("$inventory_"+degree+" VS $inventory_"+element)) { ours=true;break;} if (ours) break; } if (!ours) continue;
-            label.SetValue(header,Localization.instance.Localize("$inventory_dmgmod")); value.SetValue(header,header0); indent.SetValue(header,false); if(muted!=null)muted.SetValue(header,false);
+            bool ours=false; foreach (var degree in new[]{"slightlyresistant","resistant","veryresistant","slightlyweak","weak","veryweak"}) { foreach (var element in new[]{"blunt","slash","pierce","fire","frost","lightning","poison","spirit"}) if (heading==Localization.instance.Localize("$inventory_"+degree+" VS $inventory_"+element)) { ours=true;break;} if (ours) break; } if (!ours) continue;
+            label.SetValue(header,Localization.instance.Localize("$inventory_dmgmod")); value.SetValue(header,heading); indent.SetValue(header,false); if(muted!=null)muted.SetValue(header,false);
             // The rows are written back because, for value-type rows, SetValue changed only the
             // boxed copy. The i++ skips the claim that was just paired.
             indent.SetValue(claim,true); list[i]=header;list[i+1]=claim;i++;

@@ -57,13 +57,13 @@ namespace ValheimUltimateUpgrades
         {
             // One factor per position in ResistanceStacking.Types. Damage types not in that list
             // leave every factor at 1.
-            var result = Enumerable.Repeat(1D, 8).ToArray();
+            var result = Enumerable.Repeat(1D, ResistanceStacking.Types.Length).ToArray();
             if (!ProtectionIdols.Active || !player) return result;
             // Distinct makes an item equipped in two slots count once. Armor counts whenever
             // equipped; other items count only while in the left or right hand. Factors multiply:
             // two Weak curses on one type give 1.5 × 1.5 = 2.25. Any modifier other than
             // SlightlyWeak or Weak counts as 2.
-            foreach (var item in ((Humanoid)player).GetInventory().GetEquippedItems().Distinct().Where(item => ProtectionIdols.Armor(item) || ReferenceEquals(Left.GetValue(player), item) || ReferenceEquals(Right.GetValue(player), item)))
+            foreach (var item in player.GetInventory().GetEquippedItems().Distinct().Where(item => ProtectionIdols.Armor(item) || ReferenceEquals(Left.GetValue(player), item) || ReferenceEquals(Right.GetValue(player), item)))
                 foreach (var mod in Mods(item)) { int kind = Array.IndexOf(ResistanceStacking.Types, mod.m_type); if (kind >= 0) result[kind] *= mod.m_modifier == HitData.DamageModifier.SlightlyWeak ? 1.25 : (mod.m_modifier == HitData.DamageModifier.Weak ? 1.5 : 2); }
             return result;
         }
@@ -134,7 +134,7 @@ namespace ValheimUltimateUpgrades
             // 0–7 return 0.
             if (!bloodUpgrade) { if (tier < 0 || tier >= 8) return 0; return 1 + (100 - IdolChance.Percent(tier)) / 10; }
             // Blood upgrades exist only for tiers 0–6, matching the seven BloodCosts entries.
-            if (tier < 0 || tier >= 7) return 0; return BloodCosts[tier];
+            if (tier < 0 || tier >= BloodCosts.Length) return 0; return BloodCosts[tier];
         }
         internal static readonly int[] BloodCosts = { 3, 5, 6, 8, 9, 10, 10 };
         internal static string InputId(int tier, bool battle, bool bloodUpgrade) { return IdolChance.Id(BaseId(tier, battle), bloodUpgrade); }
@@ -142,14 +142,14 @@ namespace ValheimUltimateUpgrades
         internal static string BaseId(int tier, bool battle) { return battle ? BattleIdols.Idol(tier) : ProtectionRules.Idol(tier); }
         internal static bool Available() { return ProtectionIdols.AtForge() && Station(Player.m_localPlayer.GetCurrentCraftingStation()) && !ProtectionIdols.Busy(); }
         internal static int Total(Inventory inv, int tier, bool bloodUpgrade = false) { return Count(inv, tier, false, bloodUpgrade) + Count(inv, tier, true, bloodUpgrade); }
-        internal static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<ItemDrop.ItemData,int>> Plan(Inventory inv, int tier, bool bloodUpgrade = false)
+        internal static List<KeyValuePair<ItemDrop.ItemData,int>> Plan(Inventory inv, int tier, bool bloodUpgrade = false)
         {
-            var plan = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<ItemDrop.ItemData,int>>();
+            var plan = new List<KeyValuePair<ItemDrop.ItemData,int>>();
             int required = Required(tier, bloodUpgrade);
             // Greedy in inventory order, taking from both battle and protection idols of the tier.
             // If the inventory holds too few, the plan covers less than Required, so callers must
             // check Total first. A Required of 0 yields an empty plan.
-            foreach (ItemDrop.ItemData item in inv.GetAllItems()) { if (required == 0) { break; } string prefab = ProtectionIdols.Prefab(item); if (item.m_stack <= 0 || (prefab != InputId(tier, false, bloodUpgrade) && prefab != InputId(tier, true, bloodUpgrade))) { continue; } int take = Math.Min(required, item.m_stack); plan.Add(new System.Collections.Generic.KeyValuePair<ItemDrop.ItemData,int>(item, take)); required -= take; }
+            foreach (ItemDrop.ItemData item in inv.GetAllItems()) { if (required == 0) { break; } string prefab = ProtectionIdols.Prefab(item); if (item.m_stack <= 0 || (prefab != InputId(tier, false, bloodUpgrade) && prefab != InputId(tier, true, bloodUpgrade))) { continue; } int take = Math.Min(required, item.m_stack); plan.Add(new KeyValuePair<ItemDrop.ItemData,int>(item, take)); required -= take; }
             return plan;
         }
         /// <summary>

@@ -173,21 +173,21 @@ internal static partial class Megingjord
         var sb = new System.Text.StringBuilder();
         sb.Append("\n\n<color=orange>").Append(L10n.Choose("Boss blessings", "Благословения боссов")).Append("</color>\n");
         sb.Append(L10n.Choose("Additional carry weight: +", "Дополнительный переносимый вес: +")).Append(Carry(q));
-        string[] e1 = { "Eikthyr's Agility: movement speed +15%, running stamina use -15%",
+        string[] english = { "Eikthyr's Agility: movement speed +15%, running stamina use -15%",
             "Density of the Tree: swim speed +15%, swimming stamina use -15%",
             "Earthshaker: blunt damage +15%, club attack stamina use -15%",
             "Dragon Flight: jump height +15%, jumping stamina use -15%",
             "Yagluth's Core: elemental magic weapon damage +15%",
             "Lord of Blades: slash damage +15%, sword and knife attack stamina use -15%",
             "Might of Hell: all damage +15%" };
-        string[] e2 = { "Прыткость Эйктюра: скорость передвижения +15%, расход выносливости при беге -15%",
+        string[] russian = { "Прыткость Эйктюра: скорость передвижения +15%, расход выносливости при беге -15%",
             "Плотность Древа: скорость плавания +15%, расход выносливости при плавании -15%",
             "Сотрясающий: дробящий урон +15%, расход выносливости на атаки дубинами -15%",
             "Полет Дракона: высота прыжка +15%, расход выносливости при прыжках -15%",
             "Ядро Яглута: урон оружия магии стихий +15%",
             "Повелитель Клинков: рассекающий урон +15%, расход выносливости на атаки мечами и ножами -15%",
             "Мощь АДА: все виды урона +15%" };
-        string[] e3 = { "Спритність Ейктюра: швидкість пересування +15%, витрати витривалості під час бігу -15%",
+        string[] ukrainian = { "Спритність Ейктюра: швидкість пересування +15%, витрати витривалості під час бігу -15%",
             "Щільність Дерева: швидкість плавання +15%, витрати витривалості під час плавання -15%",
             "Струс: дробильна шкода +15%, витрати витривалості на атаки кийками -15%",
             "Політ Дракона: висота стрибка +15%, витрати витривалості під час стрибків -15%",
@@ -195,7 +195,7 @@ internal static partial class Megingjord
             "Володар Клинків: рубальна шкода +15%, витрати витривалості на атаки мечами та ножами -15%",
             "Міць ПЕКЛА: усі види шкоди +15%" };
         // Bonus line i describes level i + 2. Level 1 lists none and level 8 lists all seven.
-        for (int i = 0; i < q - 1; i++) sb.Append("\n").Append(BattleElement.Local(e1[i], e2[i], e3[i]));
+        for (int i = 0; i < q - 1; i++) sb.Append("\n").Append(BattleElement.Local(english[i], russian[i], ukrainian[i]));
         sb.Append("\n").Append(L10n.Choose("Active while worn. Previous bonuses are retained.", "Действует, пока пояс надет. Предыдущие бонусы сохраняются."));
         if (q < 8) sb.Append("\n").Append(L10n.Choose("Upgrade at the Forge of Potential: one boss trophy per level. Guaranteed success.", "Улучшение в Кузнице возможностей: одна голова босса за уровень. Успех гарантирован."));
         else sb.Append("\n").Append(L10n.Choose("Maximum level: 8", "Максимальный уровень: 8"));

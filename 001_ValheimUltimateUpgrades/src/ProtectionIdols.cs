@@ -7,7 +7,6 @@ using System.Text;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using ValheimUltimateUpgrades;
 
 namespace ValheimUltimateUpgrades
 {
@@ -84,7 +83,7 @@ namespace ValheimUltimateUpgrades
     internal static partial class ProtectionIdols
     {
         internal static ConfigEntry<bool> Enabled;
-        internal static ConfigEntry<ValheimUltimateUpgrades.ProtectionInterface> Interface;
+        internal static ConfigEntry<ProtectionInterface> Interface;
         internal static bool CombatReady;
         private static bool committing;
         private static readonly FieldInfo CraftTimer = AccessTools.Field(typeof(InventoryGui), "m_craftTimer");

@@ -121,10 +121,10 @@ internal static class ResistanceCompatibility
                         if (shield != null) nativeShield.Apply(shield);
                         // Eight slots in the order of ResistanceStacking.Types, which is also the
                         // order IdolCurse.Factors is indexed in.
-                        double[] vanilla = new double[8];
+                        double[] vanilla = new double[ResistanceStacking.Types.Length];
                         double[] factors = IdolCurse.Factors(player);
                         float genericResistance = Stat(raw, "ElementalResistPct");
-                        for (int i = 0; i < 8; i++)
+                        for (int i = 0; i < ResistanceStacking.Types.Length; i++)
                         {
                                 HitData.DamageType type = ResistanceStacking.Types[i];
                                 int subjectIndex = (int)index.Invoke(null, new object[] { type });
