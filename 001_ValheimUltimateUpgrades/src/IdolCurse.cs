@@ -191,8 +191,8 @@ namespace ValheimUltimateUpgrades
             // 100 and levels start at 0, so quality 4 gives 3 levels.
             return percent <= 0f ? Whole(native) : Scale(item.m_shared.m_blockPower, Math.Max(0, Math.Min(100, quality) - 1), percent);
         }
-        [HarmonyLib.HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetBaseBlockPower), new Type[] { typeof(int) })]
-        private static class BaseBlockPatch { [HarmonyLib.HarmonyPostfix, HarmonyLib.HarmonyPriority(HarmonyLib.Priority.Last)] private static void Postfix(ItemDrop.ItemData __instance, int __0, ref float __result) { __result = BlockGrowth.Value(__instance, __0, __result); } }
+        [HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetBaseBlockPower), new Type[] { typeof(int) })]
+        private static class BaseBlockPatch { [HarmonyPostfix, HarmonyPriority(Priority.Last)] private static void Postfix(ItemDrop.ItemData __instance, int __0, ref float __result) { __result = BlockGrowth.Value(__instance, __0, __result); } }
     }
     internal static class L10n
     {
@@ -250,9 +250,9 @@ namespace ValheimUltimateUpgrades
             if ((Russian || Ukrainian) && __result.StartsWith("Station: ")) __result = Choose("Station: ", "Станция: ") + __result.Substring(9);
             if ((Russian || Ukrainian) && LanguageCatalog.Settings.TryGetValue(__result, out string translated)) __result = Ukrainian ? UkrainianCatalog.Text(translated) : translated;
         }
-        [HarmonyLib.HarmonyPatch(typeof(Localization), "SetupLanguage")]
-        private static class LanguageChanged { [HarmonyLib.HarmonyPostfix] private static void Postfix() { L10n.Words(); } }
-        [HarmonyLib.HarmonyPatch(typeof(ItemDrop.ItemData), "GetTooltip", new Type[] { typeof(ItemDrop.ItemData), typeof(int), typeof(bool), typeof(float), typeof(int), typeof(bool) })]
-        private static class TooltipLanguage { [HarmonyLib.HarmonyPostfix, HarmonyLib.HarmonyPriority(HarmonyLib.Priority.Last)] private static void Postfix(ref string __result) { __result = L10n.Text(__result); } }
+        [HarmonyPatch(typeof(Localization), "SetupLanguage")]
+        private static class LanguageChanged { [HarmonyPostfix] private static void Postfix() { L10n.Words(); } }
+        [HarmonyPatch(typeof(ItemDrop.ItemData), "GetTooltip", new Type[] { typeof(ItemDrop.ItemData), typeof(int), typeof(bool), typeof(float), typeof(int), typeof(bool) })]
+        private static class TooltipLanguage { [HarmonyPostfix, HarmonyPriority(Priority.Last)] private static void Postfix(ref string __result) { __result = L10n.Text(__result); } }
     }
 }

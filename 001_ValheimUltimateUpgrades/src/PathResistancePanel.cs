@@ -35,7 +35,7 @@ namespace ValheimUltimateUpgrades
                 // Any missing member, or a Set method without exactly five parameters, stops the
                 // install. The catch below records the failure and logs one warning.
                 if (damageType == null || token == null || term == null || set == null || sub == null || set.GetParameters().Length != 5) throw new NotSupportedException("CharacterSheet API changed");
-                new HarmonyLib.Harmony("local.valheim.ultimateupgrades.resistancepanel").Patch(AccessTools.Method(type, "FillResists"), postfix: new HarmonyLib.HarmonyMethod(typeof(PathResistancePanel), "Refresh"));
+                new Harmony("local.valheim.ultimateupgrades.resistancepanel").Patch(AccessTools.Method(type, "FillResists"), postfix: new HarmonyMethod(typeof(PathResistancePanel), "Refresh"));
                 installed = true;
             }
             catch (Exception error) { failed = true; UnityEngine.Debug.LogWarning("[VUU] Resistance panel compatibility unavailable: " + error.Message); }
@@ -62,10 +62,10 @@ namespace ValheimUltimateUpgrades
                 sub.Invoke(list[i], new object[] { Localization.instance.Localize("$inventory_" + native.GetModifier(type).ToString().ToLowerInvariant()) });
             }
         }
-        [HarmonyLib.HarmonyPatch(typeof(InventoryGui), "Update")]
+        [HarmonyPatch(typeof(InventoryGui), "Update")]
         private static class Discover
         {
-            [HarmonyLib.HarmonyPostfix] private static void Postfix() { Install(); }
+            [HarmonyPostfix] private static void Postfix() { Install(); }
         }
     }
 }

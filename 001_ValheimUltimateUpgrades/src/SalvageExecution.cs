@@ -87,7 +87,7 @@ namespace ValheimUltimateUpgrades
                         ItemDrop dropped = ItemDrop.DropItem(item, item.m_stack, player.transform.position + Vector3.up, Quaternion.identity);
                         // A failed drop aborts the whole dismantle, and drops made earlier are
                         // cleaned up below.
-                        if (!(bool)dropped) throw new InvalidOperationException("Could not drop overflow materials");
+                        if (!dropped) throw new InvalidOperationException("Could not drop overflow materials");
                         overflow.Add(dropped);
                     }
                 committed = true;
@@ -103,7 +103,7 @@ namespace ValheimUltimateUpgrades
                     // Overflow drops from a failed attempt are destroyed through the network scene
                     // when there is one, so the materials are not duplicated.
                     foreach (ItemDrop drop in overflow)
-                        if ((bool)drop)
+                        if (drop)
                         {
                             if (ZNetScene.instance) ZNetScene.instance.Destroy(drop.gameObject);
                             else UnityEngine.Object.Destroy(drop.gameObject);
@@ -138,9 +138,9 @@ namespace ValheimUltimateUpgrades
             /// <summary>
             /// Covers every overload of both removal methods, public or not.
             /// </summary>
-            static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+            static IEnumerable<System.Reflection.MethodBase> TargetMethods()
             {
-                var list = new System.Collections.Generic.List<System.Reflection.MethodBase>();
+                var list = new List<System.Reflection.MethodBase>();
                 foreach (System.Reflection.MethodInfo method in typeof(Inventory).GetMethods(
                     System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public |
                     System.Reflection.BindingFlags.NonPublic))
@@ -190,7 +190,7 @@ namespace ValheimUltimateUpgrades
             /// Runs even when crafting throws: it clears the active State and passes the original
             /// exception on unchanged.
             /// </summary>
-            static System.Exception Finalizer(System.Exception __exception)
+            static Exception Finalizer(Exception __exception)
                 { active = null; return __exception; }
         }
 
@@ -227,14 +227,14 @@ namespace ValheimUltimateUpgrades
         /// Sorted with ordinal comparison, so Encode always writes the same text for the same
         /// contents.
         /// </summary>
-        internal readonly System.Collections.Generic.SortedDictionary<string, long> Paid =
-            new System.Collections.Generic.SortedDictionary<string, long>(StringComparer.Ordinal);
+        internal readonly SortedDictionary<string, long> Paid =
+            new SortedDictionary<string, long>(StringComparer.Ordinal);
         internal void Add(string prefab, long amount)
         {
             // Empty names and non-positive amounts are ignored; the sum is checked and throws on
             // overflow.
             if (string.IsNullOrEmpty(prefab) || amount <= 0) return;
-            this.Paid.TryGetValue(prefab, out long old); this.Paid[prefab] = checked(old + amount);
+            Paid.TryGetValue(prefab, out long old); Paid[prefab] = checked(old + amount);
         }
         internal SalvageLedger Clone() { var l = new SalvageLedger(); foreach (var p in Paid) l.Add(p.Key, p.Value); return l; }
         internal string Encode()
@@ -279,7 +279,7 @@ namespace ValheimUltimateUpgrades
         internal static long Guaranteed(long paid) => paid <= 0 ? 0 : paid / 2 + paid % 2;
         internal static long Recoverable(long paid) => Math.Max(0, paid) - Guaranteed(paid);
         internal static SalvageLedger Commit(SalvageLedger original, bool committed,
-            System.Collections.Generic.IDictionary<string, long> spent)
+            IDictionary<string, long> spent)
         {
             // Always returns a copy, so the original ledger is never changed; spent amounts are
             // only added when committed.

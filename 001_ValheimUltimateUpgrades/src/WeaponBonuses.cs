@@ -106,17 +106,17 @@ namespace ValheimUltimateUpgrades
     // Chance for the local player's bows and crossbows to keep ammunition, paid with 1 health per projectile in the volley.
     internal static class GhostArrow
     {
-        private static readonly System.Reflection.FieldInfo Weapon = HarmonyLib.AccessTools.Field(typeof(Attack), "m_weapon");
-        private static readonly System.Reflection.FieldInfo Character = HarmonyLib.AccessTools.Field(typeof(Attack), "m_character");
-        private static readonly System.Reflection.FieldInfo Projectiles = HarmonyLib.AccessTools.Field(typeof(Attack), "m_projectiles");
-        private static readonly System.Reflection.FieldInfo Bursts = HarmonyLib.AccessTools.Field(typeof(Attack), "m_projectileBursts");
+        private static readonly FieldInfo Weapon = AccessTools.Field(typeof(Attack), "m_weapon");
+        private static readonly FieldInfo Character = AccessTools.Field(typeof(Attack), "m_character");
+        private static readonly FieldInfo Projectiles = AccessTools.Field(typeof(Attack), "m_projectiles");
+        private static readonly FieldInfo Bursts = AccessTools.Field(typeof(Attack), "m_projectileBursts");
         /// <summary>
         /// Marks attacks whose ammunition was preserved. Entries disappear along with their Attack,
         /// so no cleanup is needed.
         /// </summary>
         private static readonly ConditionalWeakTable<Attack, SavedVolley> Saved = new ConditionalWeakTable<Attack, SavedVolley>();
         private static bool compatibilityInstalled;
-        private static System.Reflection.FieldInfo PovAmmoSaved;
+        private static FieldInfo PovAmmoSaved;
 
         internal static void Begin(Attack attack)
         {
@@ -240,7 +240,7 @@ namespace ValheimUltimateUpgrades
         internal static bool ClaimNotice(Attack attack) { Applied a; if (!StationLimits.Active || attack == null || !Bonuses.TryGetValue(attack, out a) || a.Bonus <= 0 || a.Notified) return false; a.Notified = true; return true; }
         private sealed class Applied { internal int Bonus; internal bool Notified; }
         private static readonly ConditionalWeakTable<Attack, Applied> Bonuses = new ConditionalWeakTable<Attack, Applied>();
-        private static readonly System.Reflection.FieldInfo Projectiles = HarmonyLib.AccessTools.Field(typeof(Attack), "m_projectiles");
+        private static readonly FieldInfo Projectiles = AccessTools.Field(typeof(Attack), "m_projectiles");
         /// <summary>
         /// Quality divided by 5, clamped: 4 gives 0, 23 gives 4, and 100 or more gives 20.
         /// </summary>
