@@ -88,12 +88,12 @@ namespace ValheimUltimateUpgrades {
             if (!installed) return Combined(quality, other) * 100f;
             try {
                 if (!tooltipBound && !tooltipFailed) {
-                    var g = OptionalTypes.Find("PathOfValheiman", "PassiveTree.Gathering");
+                    var gathering = OptionalTypes.Find("PathOfValheiman", "PassiveTree.Gathering");
                     var stat = OptionalTypes.Find("PathOfValheiman", "PassiveTree.Stat");
                     var trigger = OptionalTypes.Find("PathOfValheiman", "PassiveTree.Trigger");
                     var subjects = OptionalTypes.Find("PathOfValheiman", "PassiveTree.Subjects");
                     var profileType = OptionalTypes.Find("PathOfValheiman", "PassiveTree.WeaponProfile");
-                    currentStats = AccessTools.Method(g, "get_S", Type.EmptyTypes);
+                    currentStats = AccessTools.Method(gathering, "get_S", Type.EmptyTypes);
                     weaponProfile = AccessTools.Method(OptionalTypes.Find("PathOfValheiman", "PassiveTree.WeaponAffixes"), "For", new[] { typeof(ItemDrop.ItemData), typeof(bool), typeof(bool), typeof(Humanoid) });
                     fighting = AccessTools.Method(subjects, "Fighting", new[] { profileType });
                     onReload = AccessTools.Method(subjects, "On", new[] { trigger });
@@ -108,9 +108,9 @@ namespace ValheimUltimateUpgrades {
                 // InstantActionChance, which is clamped. A null stat set leaves the bonus at 0.
                 if (tooltipBound) { var s = currentStats.Invoke(null, null);
                     if (s != null) { var profile = weaponProfile.Invoke(null, new object[] { item, true, false, Player.m_localPlayer });
-                        var threshold = fighting.Invoke(null, new[] { profile });
-                        threshold = onReload.Invoke(threshold, new[] { reloadTrigger });
-                        float raw = (float)statGet.Invoke(s, new[] { instantStat, threshold }); other = (float)statClamp.Invoke(null, new object[] { instantStat, raw }); } }
+                        var fightingSubjects = fighting.Invoke(null, new[] { profile });
+                        fightingSubjects = onReload.Invoke(fightingSubjects, new[] { reloadTrigger });
+                        float raw = (float)statGet.Invoke(s, new[] { instantStat, fightingSubjects }); other = (float)statClamp.Invoke(null, new object[] { instantStat, raw }); } }
             } catch (Exception ex) {
                 if (!tooltipFailed) UnityEngine.Debug.LogWarning("[VUU] Reload tooltip chance unavailable: " + ex.Message);
                 tooltipFailed = true; tooltipBound = false; }

@@ -122,20 +122,20 @@ namespace ValheimUltimateUpgrades
         }
 
         /// <summary>
-        /// Priority 800 puts this prefix ahead of default-priority prefixes. Replacing the ref
+        /// Priority.First puts this prefix ahead of default-priority prefixes. Replacing the ref
         /// HitData means later prefixes and the original see the new hit.
         /// </summary>
         [HarmonyPatch(typeof(TreeBase), nameof(TreeBase.Damage))]
-        private static class StandingTree { [HarmonyPrefix, HarmonyPriority(800)] private static void Prefix(TreeBase __instance, ref HitData __0) => Tree(__instance, ref __0); }
+        private static class StandingTree { [HarmonyPrefix, HarmonyPriority(Priority.First)] private static void Prefix(TreeBase __instance, ref HitData __0) => Tree(__instance, ref __0); }
         [HarmonyPatch(typeof(TreeLog), "Damage")]
-        private static class Log { [HarmonyPriority(800), HarmonyPrefix] private static void Prefix(TreeLog __instance, ref HitData __0) => Tree(__instance, ref __0); }
+        private static class Log { [HarmonyPriority(Priority.First), HarmonyPrefix] private static void Prefix(TreeLog __instance, ref HitData __0) => Tree(__instance, ref __0); }
         /// <summary>
         /// Vein returning false skips the original Damage, and true lets it run.
         /// </summary>
         [HarmonyPatch(typeof(MineRock), "Damage")]
-        private static class OldVein { [HarmonyPrefix, HarmonyPriority(800)] private static bool Prefix(MineRock __instance, HitData __0) => Vein(__instance, __0, false); }
+        private static class OldVein { [HarmonyPrefix, HarmonyPriority(Priority.First)] private static bool Prefix(MineRock __instance, HitData __0) => Vein(__instance, __0, false); }
         [HarmonyPatch(typeof(MineRock5), nameof(MineRock5.Damage))]
-        private static class NewVein { [HarmonyPriority(800), HarmonyPrefix] private static bool Prefix(MineRock5 __instance, HitData __0) => Vein(__instance, __0, true); }
+        private static class NewVein { [HarmonyPriority(Priority.First), HarmonyPrefix] private static bool Prefix(MineRock5 __instance, HitData __0) => Vein(__instance, __0, true); }
         [HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetTooltip), typeof(ItemDrop.ItemData), typeof(int), typeof(bool), typeof(float), typeof(int), typeof(bool))]
         private static class Tooltip { [HarmonyPostfix] private static void Postfix(ItemDrop.ItemData __0, int __1, ref string __result) { __result = __result + Description(__0, __1); } }
     }

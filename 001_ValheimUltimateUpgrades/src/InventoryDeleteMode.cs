@@ -34,9 +34,9 @@ namespace ValheimUltimateUpgrades
         /// <summary>
         /// The add-on's trash-mode type, or null when it is absent or patching it failed.
         /// </summary>
-        private static Type path;
+        private static Type trashMode;
         private static readonly Dictionary<InventoryElement, Image> marks = new Dictionary<InventoryElement, Image>();
-        private static readonly FieldInfo Grid = AccessTools.Field(typeof(InventoryGui), "m_player");
+        private static readonly FieldInfo PlayerPanel = AccessTools.Field(typeof(InventoryGui), "m_player");
         private static readonly FieldInfo Elements = AccessTools.Field(typeof(InventoryGrid), "m_elements");
         private static void Toggle() { if (active) Cancel(); else { active = true; activatedFrame = Time.frameCount; } }
         /// <summary>
@@ -48,17 +48,17 @@ namespace ValheimUltimateUpgrades
         private static void Compatibility()
         {
             if (compat) return;
-            path = OptionalTypes.Find("PathOfValheiman", "PassiveTree.UI.TrashMode");
-            if (path == null) return;
+            trashMode = OptionalTypes.Find("PathOfValheiman", "PassiveTree.UI.TrashMode");
+            if (trashMode == null) return;
             Harmony harmony = new Harmony("local.valheim.ultimateupgrades.delete");
             try
             {
                 // Prevent Delete Mode and our overlay from being active together.
-                AccessTools.Method(path, "Exit").Invoke(null, null);
-                harmony.Patch(AccessTools.Method(path, "Press"),
+                AccessTools.Method(trashMode, "Exit").Invoke(null, null);
+                harmony.Patch(AccessTools.Method(trashMode, "Press"),
                     prefix: new HarmonyMethod(typeof(InventoryDeleteMode), nameof(Press)));
                 foreach (string name in new[] { "Enter", "Accept", "Ask" })
-                    harmony.Patch(AccessTools.Method(path, name),
+                    harmony.Patch(AccessTools.Method(trashMode, name),
                         prefix: new HarmonyMethod(typeof(InventoryDeleteMode), nameof(Suppress)));
                 compat = true;
             }
@@ -69,7 +69,7 @@ namespace ValheimUltimateUpgrades
                 // repeated.
                 harmony.UnpatchAll(harmony.Id);
                 compat = true;
-                path = null;
+                trashMode = null;
                 Debug.LogWarning("[VUU] Delete compatibility unavailable: " + exception.Message);
             }
         }
@@ -237,7 +237,7 @@ namespace ValheimUltimateUpgrades
             Player player = Player.m_localPlayer;
             if (!active || !player || Time.frameCount == activatedFrame) return;
             if (Input.GetMouseButtonDown(1)) { Cancel(); return; }
-            RectTransform panel = Grid.GetValue(gui) as RectTransform;
+            RectTransform panel = PlayerPanel.GetValue(gui) as RectTransform;
             InventoryGrid grid = panel ? panel.GetComponentInChildren<InventoryGrid>() : null;
             InventoryElement hovered = null;
             if (grid) foreach (InventoryElement element in (List<InventoryElement>)Elements.GetValue(grid))

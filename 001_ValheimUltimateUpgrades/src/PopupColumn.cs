@@ -113,7 +113,7 @@ namespace ValheimUltimateUpgrades;
                         }
                 }
 
-                private static void Place(List<Row> group, float sw, float sh)
+                private static void Place(List<Row> group, float screenWidth, float screenHeight)
                 {
                         // One stack per kind, placed left to right in ordinal kind order. Inside a
                         // stack the largest value comes first, and a null kind counts as Physical.
@@ -128,12 +128,12 @@ namespace ValheimUltimateUpgrades;
                         float total = stacks.Sum(c => c.Max(r => r.Width)) + 20 * (stacks.Count - 1);
                         float maxHeight = stacks.Max(c => c.Sum(r => r.Height) + 8 * (c.Count - 1));
                         // Kept 8 px inside both edges. When the block is wider than the screen,
-                        // the left margin wins. With sw 1920, total 200 and x 1900, startX is
+                        // the left margin wins. With screenWidth 1920, total 200 and x 1900, startX is
                         // 1712.
-                        float startX = Math.Max(8, Math.Min(sw - total - 8, x - total * 0.5f));
-                        // Keeps the tallest stack within 8 px margins. If it cannot fit, the sh -
+                        float startX = Math.Max(8, Math.Min(screenWidth - total - 8, x - total * 0.5f));
+                        // Keeps the tallest stack within 8 px margins. If it cannot fit, the screenHeight -
                         // 8 bound wins.
-                        float startY = Math.Min(sh - 8, Math.Max(maxHeight + 8, y + maxHeight * 0.5f));
+                        float startY = Math.Min(screenHeight - 8, Math.Max(maxHeight + 8, y + maxHeight * 0.5f));
                         foreach (List<Row> stack in stacks)
                         {
                                 float width = stack.Max(r => r.Width);

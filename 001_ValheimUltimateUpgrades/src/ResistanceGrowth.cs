@@ -16,10 +16,10 @@ namespace ValheimUltimateUpgrades
         {
             var legacy = config.Bind("Growth", "Запасной прирост сопротивления урону (%)", 1.5f, "");
             float migrated = legacy.Value; config.Remove(legacy.Definition);
-            var legacyMinimum = config.Bind("Growth", "Fallback block armor growth % (Запасной прирост сопротивления урону, %)", migrated, "");
+            var legacyFallback = config.Bind("Growth", "Fallback block armor growth % (Запасной прирост сопротивления урону, %)", migrated, "");
+            migrated = legacyFallback.Value; config.Remove(legacyFallback.Definition);
+            var legacyMinimum = config.Bind("Growth", "Minimum block armor growth % (Минимальный прирост сопротивления урону, %)", migrated, "");
             migrated = legacyMinimum.Value; config.Remove(legacyMinimum.Definition);
-            var legacyRenamed = config.Bind("Growth", "Minimum block armor growth % (Минимальный прирост сопротивления урону, %)", migrated, "");
-            migrated = legacyRenamed.Value; config.Remove(legacyRenamed.Definition);
             fallbackPercent = config.Bind("Growth", "Block armor growth per upgrade % (Прирост сопротивления урону за улучшение, %)", migrated, new ConfigDescription(
                 "Compound block armor growth per quality upgrade for one-handed and two-handed melee weapons, excluding Unarmed-skill weapons. Bows, crossbows, pickaxes and staves use the separate special-weapon setting. 30 means current block armor times 1.30 per level. All equipment, including existing upgraded items, is recalculated from level-one block armor using the current percentage. 0 uses linear growth. Skill and battle idol multipliers apply separately. Restart after changes. Fractional growth accumulates; only the final value is rounded to the nearest integer. Does not apply to shields.\n(Процентный прирост сопротивления урону при каждом следующем улучшении. Только одноручное и двуручное оружие ближнего боя, кроме оружия с навыком «Без оружия». Луки, арбалеты, кирки и посохи используют отдельную настройку. 30 означает умножение текущего значения на 1,30 за уровень. Все предметы, включая ранее улучшенные, пересчитываются от сопротивления урону первого уровня по текущему проценту. 0 включает линейный прирост. Навык и идол сражения учитываются отдельно. После изменения перезапустите игру. Дробный прирост накапливается; только итоговое значение округляется до ближайшего целого числа. Не применяется к щитам.)",
                 new AcceptableValueRange<float>(0f,100f)));

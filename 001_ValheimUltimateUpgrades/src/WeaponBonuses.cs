@@ -279,7 +279,7 @@ namespace ValheimUltimateUpgrades
             /// Priority and ordering make this postfix run before the named mod's postfix on Start,
             /// so that mod runs after the count has been raised.
             /// </summary>
-            [HarmonyPriority(800)]
+            [HarmonyPriority(Priority.First)]
             [HarmonyBefore("treextr.pathofvalheiman")]
             [HarmonyPostfix]
             private static void Postfix(Attack __instance, Humanoid __0, ItemDrop.ItemData __5, bool __result)
