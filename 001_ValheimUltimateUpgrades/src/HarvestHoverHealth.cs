@@ -243,18 +243,18 @@ namespace ValheimUltimateUpgrades
             current = maximum = 0f;
             if (!obj || obj.GetComponentInParent<Character>() || obj.GetComponentInParent<Piece>())
                 return false;
-            ZNetView indexed = obj.GetComponentInParent<ZNetView>();
-            HoverText lod = obj.GetComponentInParent<HoverText>();
+            ZNetView root = obj.GetComponentInParent<ZNetView>();
+            HoverText hover = obj.GetComponentInParent<HoverText>();
             // Picks the widest object to scan: the networked root if there is one, else the
             // hover-text object, else the hovered object.
-            GameObject network = indexed ? indexed.gameObject : lod ? lod.gameObject : obj;
+            GameObject scope = root ? root.gameObject : hover ? hover.gameObject : obj;
             Type[] types = { typeof(TreeBase), typeof(Destructible), typeof(WearNTear) };
             foreach (Type type in types)
             {
                 Component r = obj.GetComponentInParent(type);
                 // The parent-chain match is read against the hovered object's root view.
-                if (r && ReadSingle(r, indexed, out current, out maximum)) return true;
-                foreach (Component child in network.GetComponentsInChildren(type, true))
+                if (r && ReadSingle(r, root, out current, out maximum)) return true;
+                foreach (Component child in scope.GetComponentsInChildren(type, true))
                 {
                     ZNetView owner = child.GetComponentInParent<ZNetView>();
                     if (ReadSingle(child, owner, out current, out maximum)) return true;

@@ -490,9 +490,8 @@ namespace ValheimUltimateUpgrades
             layoutFrame = Time.frameCount;
             List<PopupColumn.Row> rows = new List<PopupColumn.Row>();
             List<EffectNotice> visible = new List<EffectNotice>();
-            foreach (EffectNotice candidate in Active)
+            foreach (EffectNotice notice in Active)
             {
-                EffectNotice notice = candidate;
                 if (!notice || !notice.label || Expired(notice.elapsed)) { continue; }
                 Vector3 screen = Utils.WorldToScreenPointScaled(camera,
                     notice.origin + Vector3.up * (notice.elapsed * 0.12f));

@@ -88,7 +88,7 @@ public partial class ProtectionIdolUI : MonoBehaviour
     /// <summary>
     /// Last seen L10n.Language; a change triggers relabelling and a re-render.
     /// </summary>
-    private string languageRussian;
+    private string lastLanguage;
     private Transform panel;
     private Transform listContent;
     private Transform details;
@@ -147,7 +147,7 @@ public partial class ProtectionIdolUI : MonoBehaviour
     /// <summary>
     /// Caches the language and builds the word table before the first Update uses any text.
     /// </summary>
-    void Awake() { Instance = this; languageRussian = L10n.Language; L10n.Words(); }
+    void Awake() { Instance = this; lastLanguage = L10n.Language; L10n.Words(); }
     void Update()
     {
       // Re-reads the interface setting once a second; a missing config entry means SeneaLUI.
@@ -162,7 +162,7 @@ public partial class ProtectionIdolUI : MonoBehaviour
       }
       // On a language switch, relabels the existing tab and redraws an open window in the new
       // language.
-      if (languageRussian != L10n.Language) { languageRussian = L10n.Language; L10n.Words(); if (launch) FitTabLabel(); if (Open) Render(); }
+      if (lastLanguage != L10n.Language) { lastLanguage = L10n.Language; L10n.Words(); if (launch) FitTabLabel(); if (Open) Render(); }
       ProtectionInterface target = detectedInterface;
       // An interface switch invalidates every widget and anchor. The window is closed first, and
       // nextStationButton is reset to 0 so the button is reattached on this same frame.
@@ -793,8 +793,8 @@ public partial class ProtectionIdolUI : MonoBehaviour
         TMP_Text label=button.GetComponentInChildren<TMP_Text>(true);
         if((label&&string.Equals(label.text.Trim(),"VNEI",System.StringComparison.OrdinalIgnoreCase))||button.name.IndexOf("VNEI",System.StringComparison.OrdinalIgnoreCase)>=0)
         {
-          Rect areRect=VanillaTabRect(button.GetComponent<RectTransform>());
-          if(Mathf.Abs(areRect.y-sourceRect.y)<sourceRect.height)leftAnchor=areRect;
+          Rect vneiRect=VanillaTabRect(button.GetComponent<RectTransform>());
+          if(Mathf.Abs(vneiRect.y-sourceRect.y)<sourceRect.height)leftAnchor=vneiRect;
         }
       }
       float leftEdge=leftAnchor.xMax+gap;
