@@ -140,7 +140,7 @@ internal static partial class Megingjord
         // These strings must match DamageType member names exactly, or Enum.Parse throws.
         string[] names = { "Poison", "Frost", "Fire", "Slash" };
         if (q >= 4) r.Add(new HitData.DamageModPair { m_type = HitData.DamageType.Blunt, m_modifier = HitData.DamageModifier.SlightlyResistant });
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < names.Length; i++)
             if (q >= i + 4) r.Add(new HitData.DamageModPair { m_type = (HitData.DamageType)Enum.Parse(typeof(HitData.DamageType), names[i]),
                 m_modifier = HitData.DamageModifier.SlightlyResistant });
         return r;
