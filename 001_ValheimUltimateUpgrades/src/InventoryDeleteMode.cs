@@ -77,7 +77,7 @@ namespace ValheimUltimateUpgrades
         {
             // The button doubles as the built flag, so later calls do nothing.
             if (button) return;
-            RectTransform parent = AccessTools.Field(typeof(InventoryGui), "m_player").GetValue(gui) as RectTransform;
+            RectTransform parent = PlayerPanel.GetValue(gui) as RectTransform;
             if (!parent) return;
             GameObject go = new GameObject("VUU_Delete", typeof(RectTransform), typeof(Image), typeof(Button));
             go.transform.SetParent(parent, false);
@@ -151,7 +151,7 @@ namespace ValheimUltimateUpgrades
         {
             TMP_Text armor = AccessTools.Field(typeof(InventoryGui), "m_armor").GetValue(gui) as TMP_Text;
             TMP_Text weight = AccessTools.Field(typeof(InventoryGui), "m_weight").GetValue(gui) as TMP_Text;
-            RectTransform rightPanel = AccessTools.Field(typeof(InventoryGui), "m_player").GetValue(gui) as RectTransform;
+            RectTransform rightPanel = PlayerPanel.GetValue(gui) as RectTransform;
             if (!armor || !weight || !rightPanel) return;
             RectTransform armorPanel = armor.transform.parent as RectTransform;
             RectTransform weightPanel = weight.transform.parent as RectTransform;
